@@ -1,0 +1,325 @@
+using Microsoft.Win32;
+using PulseButton.VisualControl;
+using QRCoder;
+using SelfUI.Aspects;
+using SelfUI.Models;
+using SelfUI.ViewModel;
+using System;
+using System.Linq;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Drawing.Drawing2D;
+namespace SelfUI.Handlers
+{
+    public static partial class ImageHandler
+    {
+        #region Selfi4Cut
+        [LogAspect]
+        public static ImageProcessResponse Selfi4Cut(ImageProcessRequest request)
+        {
+            try
+            {
+                // Always asks for exactly four slots, because the layout below indexes
+                // capturedImages[0] to [3] directly.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 4);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var darkGubrak = GetBrush(selectedPallete?.Foreground))
+                using (var photoStrip1 = FilterImage(capturedImages[0].Path, request.FilterType))
+                using (var photoStrip2 = FilterImage(capturedImages[1].Path, request.FilterType))
+                using (var photoStrip3 = FilterImage(capturedImages[2].Path, request.FilterType))
+                using (var photoStrip4 = FilterImage(capturedImages[3].Path, request.FilterType))
+                {
+                    // Background
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+
+                    // Print image
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        // The theme artwork is stretched to the full 1200x1800 canvas whatever its
+                        // own size, so artwork with a different aspect ratio is distorted. It is
+                        // drawn after the background clear and before the photos, so the photos
+                        // sit on top of it.
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    // Captured images
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    var photoSlots = new[]
+                    {
+                        (photoStrip1, new Point(309,435)),
+                        (photoStrip2, new Point(309,1270)),
+                        (photoStrip3, new Point(892,530)),
+                        (photoStrip4, new Point(892,1365))
+                    };
+
+                    // Each photo goes in a 548x800 box with 50 as the last argument. The left
+                    // column starts at x=309 and the right column at x=892. The right column sits
+                    // 95 px lower (530 vs 435, 1365 vs 1270), which staggers the two strips.
+                    foreach (var (photo, position) in photoSlots)
+                        DrawCapturedImage(g, photo, position, new Size(548, 800), 50);
+                    
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                            DrawOverlay(g, logo, new Point(309, 1730), transparent: false);
+
+                        // The text is rotated 270 degrees and anchored 15 px from the right edge
+                        // (600 + 585 = 1185, the same as 1200 - 15). The three lines at y=1460,
+                        // 883 and 306 run along that edge without overlapping.
+                        DrawTextCentered(g, request.Text, _font14, darkGubrak, new PointF(600 + 585, 1460), 270);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, darkGubrak, new PointF(1200 - 15, 883), 270);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, darkGubrak, new PointF(1200 - 15, 306), 270);
+                    }
+
+                    // Stickers
+                    var stickers = request.SelectedMenu.Stickers
+                        .Where(f => f.IsSelected && f.SlotIndex.HasValue)
+                        .OrderBy(f => f.SlotIndex.Value)
+                        .ToList();
+
+                    // Stickers are ordered by SlotIndex, so a higher slot paints over a lower one
+                    // where they overlap. A SlotIndex outside 0 to 3 matches no branch and is
+                    // silently skipped. Two selected stickers with the same slot are both drawn at
+                    // the same spot.
+                    foreach (var item in stickers)
+                    {
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                        {
+                            if (item.SlotIndex == 0) DrawOverlay(g, stickerImg, new Point(480, 720), new Size(150, 150), transparent: false);
+                            if (item.SlotIndex == 1) DrawOverlay(g, stickerImg, new Point(480, 1570), new Size(150, 150), transparent: false);
+                            // The right-column stickers get the same +100 offset as the right
+                            // photos, so each sticker stays at the same relative place in its
+                            // photo.
+                            if (item.SlotIndex == 2) DrawOverlay(g, stickerImg, new Point(1080, 720 + 100), new Size(150, 150), transparent: false);
+                            if (item.SlotIndex == 3) DrawOverlay(g, stickerImg, new Point(1080, 1570 + 100), new Size(150, 150), transparent: false);
+                        }
+                    }
+                }
+
+                // QR Code
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+
+                // The caller owns Image and QR and must dispose them. QR is null for previews.
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                // Any failure, such as a missing file, a bad colour string or too few captures,
+                // becomes Success = false with the exception text. No exception reaches the
+                // caller. The canvas created so far is not returned.
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+        }
+        #endregion
+        #region SelfiCard
+        [LogAspect]
+        public static ImageProcessResponse SelfiCard(ImageProcessRequest request)
+        {
+            try
+            {
+                // Only two slots are needed here: one photo for the top half of the card and one
+                // for the bottom.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 2);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var black = GetBrush(selectedPallete?.Foreground))
+                using (var top = FilterImage(capturedImages[0].Path, request.FilterType))
+                using (var bottom = FilterImage(capturedImages[1].Path, request.FilterType))
+                {
+                    // Background
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    // With centered: true the point is the centre of the photo box. The two halves
+                    // are centred at y=450 and y=1350, which are the middles of 0–900 and
+                    // 900–1800. The dashed line at y=900 marks the cut between them.
+                    DrawCapturedImage(g, top, new Point(625, 450), new Size(800, 1050), 50, centered: true);
+                    DrawCapturedImage(g, bottom, new Point(625, 1350), new Size(800, 1050), 50, centered: true);
+
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                        {
+                            // The logo is drawn once per half so that each card keeps its own logo
+                            // after the sheet is cut at y=900.
+                            DrawOverlay(g, logo, new Point(65, 450), transparent: true);
+                            DrawOverlay(g, logo, new Point(65, 1350), transparent: true);
+                        }
+
+                        // Each text is drawn twice, at y=875 and y=1776, just above the bottom of
+                        // each half. This puts the same footer on both cards. The x values 205,
+                        // 625 and 1045 spread the three texts across the width.
+                        DrawTextCentered(g, request.Text, _font14, black, new PointF(580 - 375, 875), 0);
+                        DrawTextCentered(g, request.Text, _font14, black, new PointF(580 - 375, 1776), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, black, new PointF(1200 - 575, 875), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, black, new PointF(1200 - 575, 1776), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, black, new PointF(1200 - 155, 875), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, black, new PointF(1200 - 155, 1776), 0);
+                    }
+
+                    // Garis putus tengah
+                    using (var pen = new Pen(Color.Black, 3f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
+                        g.DrawLine(pen, 0, 900, 1200, 900);
+
+                    // Stickers
+                    var stickers = request.SelectedMenu.Stickers
+                        .Where(f => f.IsSelected && f.SlotIndex.HasValue)
+                        .OrderBy(f => f.SlotIndex.Value)
+                        .ToList();
+
+                    foreach (var item in stickers)
+                    {
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                        {
+                            // Slot 1 is slot 0 moved down by 905 px, which places it in the same
+                            // spot on the lower card.
+                            if (item.SlotIndex == 0) DrawOverlay(g, stickerImg, new Point(255, 750), new Size(190, 190), transparent: true);
+                            if (item.SlotIndex == 1) DrawOverlay(g, stickerImg, new Point(255, 1655), new Size(190, 190), transparent: true);
+                        }
+                    }
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+        }
+        #endregion
+        #region SelfiRetro
+        [LogAspect]
+        public static ImageProcessResponse SelfiRetro(ImageProcessRequest request)
+        {
+            try
+            {
+                // Three captures fill both columns. Each photo is used twice so the sheet can be
+                // cut into two identical strips.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 3);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                // The overlay layer is taken from the first theme that has a Layer, whether or not
+                // that theme is selected. It is drawn after the photos, so it covers them, and
+                // before the logo, text and stickers, which stay on top of it.
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                // Canvas 1200x1800 untuk 4R (2 kolom x 3 baris)
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                using (var photoStrip1 = FilterImage(capturedImages[0].Path, request.FilterType))
+                using (var photoStrip2 = FilterImage(capturedImages[1].Path, request.FilterType))
+                using (var photoStrip3 = FilterImage(capturedImages[2].Path, request.FilterType))
+                {
+                    // Background
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    // Print image
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    var photoSlots = new[]
+                    {
+                        (photoStrip1, new Point(300, 306)),
+                        (photoStrip2, new Point(300, 883)),
+                        (photoStrip3, new Point(300, 1460)),
+                        (photoStrip1, new Point(900, 306)),
+                        (photoStrip2, new Point(900, 883)),
+                        (photoStrip3, new Point(900, 1460))
+                    };
+                    // The boxes are 530x542 with 0 as the last argument. Rows are centred on
+                    // y=306, 883 and 1460, which are 577 px apart. The left and right strips are
+                    // centred on x=300 and x=900, the middles of the two 600 px halves.
+                    foreach (var (photo, position) in photoSlots)
+                        DrawCapturedImage(g, photo, position, new Size(530, 542), 0);
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                        {
+                            // The logo is drawn once per strip at the same height, so each half
+                            // keeps its own logo after the cut at x=600.
+                            DrawOverlay(g, logo, new Point(300, 1762), transparent: false);
+                            DrawOverlay(g, logo, new Point(900, 1762), transparent: false);
+                        }
+                        // The text is placed 15 px inside the right edge of each strip (585 and
+                        // 1185) and rotated 270 degrees. The row heights 1460, 883 and 306 match
+                        // the photo rows.
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(600 - 15, 1460), 270);
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(1200 - 15, 1460), 270);
+
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(600 - 15, 883), 270);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(1200 - 15, 883), 270);
+
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(600 - 15, 306), 270);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1200 - 15, 306), 270);
+                    }
+                    // Stickers
+                    var stickers = request.SelectedMenu.Stickers
+                        .Where(f => f.IsSelected && f.SlotIndex.HasValue)
+                        .OrderBy(f => f.SlotIndex.Value)
+                        .ToList();
+                    foreach (var item in stickers)
+                    {
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                        {
+                            // Slot 0: baris atas (Y=510) - kiri & kanan
+                            if (item.SlotIndex == 0)
+                            {
+                                // Each sticker is placed once per strip, 600 px apart, so both
+                                // strips stay identical. A SlotIndex above 2 matches no branch and
+                                // is ignored.
+                                DrawOverlay(g, stickerImg, new Point(110, 510), new Size(190, 190), transparent: false);
+                                DrawOverlay(g, stickerImg, new Point(710, 510), new Size(190, 190), transparent: false);
+                            }
+                            else if (item.SlotIndex == 1)
+                            {
+                                DrawOverlay(g, stickerImg, new Point(490, 1070), new Size(190, 190), transparent: false);
+                                DrawOverlay(g, stickerImg, new Point(1090, 1070), new Size(190, 190), transparent: false);
+                            }
+                            else if (item.SlotIndex == 2)
+                            {
+                                DrawOverlay(g, stickerImg, new Point(110, 1630), new Size(190, 190), transparent: false);
+                                DrawOverlay(g, stickerImg, new Point(710, 1630), new Size(190, 190), transparent: false);
+                            }
+                        }
+                    }
+                }
+                // The QR code is created only for final prints. It is generated after the Graphics
+                // object is disposed, so a failure here still goes through the catch block and
+                // returns Success = false.
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+        }
+        #endregion
+    }
+}
