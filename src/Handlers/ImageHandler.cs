@@ -1,7 +1,5 @@
 using Microsoft.Win32;
-using PulseButton.VisualControl;
 using QRCoder;
-using SelfUI.Aspects;
 using SelfUI.Models;
 using SelfUI.ViewModel;
 using System;

@@ -1,5 +1,3 @@
-using MethodDecorator.Fody.Interfaces;
-using Microsoft.Diagnostics.Tracing;
 using Newtonsoft.Json;
 using SelfUI.Enums;
 using SelfUI.Models;

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QRCoder;
 using SelfUI.Base;
-using SelfUI.Communications;
 using SelfUI.Enums;
 using SelfUI.Handlers;
 using SelfUI.Utilities;

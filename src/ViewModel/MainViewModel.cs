@@ -1,4 +1,3 @@
-using AForge.Imaging;
 using AutoUpdaterDotNET;
 using EOSDigital.API;
 using EOSDigital.SDK;
@@ -577,7 +576,7 @@ namespace SelfUI.ViewModel
             get => _blurRadius;
             set
             {
-                _blurRadius = 0;
+                _blurRadius = value;
                 OnPropertyChanged();
             }
         }
@@ -1046,6 +1045,7 @@ namespace SelfUI.ViewModel
                 // Paid is reset before each payment attempt, so amounts from an abandoned attempt
                 // are not counted.
                 this.Paid = 0;
+                this.Remain = this.Menu.TotalPrice - this.DiscountAmount;
                 bool isOnline = false;
 
                 // A null Payment throws here, and the error is logged with no page change.

@@ -1,0 +1,9 @@
+namespace SelfUI.Enums
+{
+    public enum CAMERA_TYPES
+    {
+        NONE,
+        CANON,
+        LOGITECH,
+    }
+}

@@ -1,0 +1,9 @@
+namespace SelfUI.Enums
+{
+    public enum FILTER_TYPES
+    {
+        NORMAL,
+        RETRO,
+        ROSE,
+    }
+}

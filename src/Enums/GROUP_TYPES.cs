@@ -1,0 +1,8 @@
+namespace SelfUI.Enums
+{
+    public enum GROUP_TYPES
+    {
+        RALVEFEN,
+        ADMIN,
+    }
+}

@@ -1,0 +1,10 @@
+namespace SelfUI.Enums
+{
+    public enum NOTIFICATION_TYPES
+    {
+        SystemError,
+        PaymentSuccess,
+        PaymentAbort,
+        BarcodeError,
+    }
+}

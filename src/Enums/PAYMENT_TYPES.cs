@@ -1,0 +1,11 @@
+namespace SelfUI.Enums
+{
+    public enum PAYMENT_TYPES
+    {
+        CASH,
+        POS,
+        BARCODE,
+        FLASK,
+        IRAQ,
+    }
+}

@@ -1,0 +1,14 @@
+
+
+namespace SelfUI.Models
+{
+    /// <summary>
+    /// A language the device offers.
+    /// </summary>
+    public class LanguageModel
+    {
+        public string LanguageCode { get; set; }
+
+        public string ImagePath { get; set; }
+    }
+}
