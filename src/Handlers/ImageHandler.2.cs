@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using SelfUI.Models;
 using SelfUI.ViewModel;
-using static SelfUI.ViewModel.MainViewModel;
 
 namespace SelfUI.Handlers;
 
@@ -353,10 +352,7 @@ public static partial class ImageHandler
                     DrawCenteredStrip(graphics, barBrush, 1800, 880, Math.Min(2, Math.Max(0, slots - 2)));
                     DrawCenteredStrip(graphics, barBrush, 1800, 1460, Math.Max(0, slots - 4));
 
-                    // A debug device uses the debug logo. These logos are shared instances and are
-                    // not disposed here.
-                    var logo = MainViewModel.Instance.Debug ?
-                        MainViewModel.Instance.DebugLogo : MainViewModel.Instance.SelfiLogo;
+                    using var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo);
                     DrawOverlay(graphics, logo, new Point(1017, 200), new Size(140, 35));
                     DrawOverlay(graphics, logo, new Point(1017, 745), new Size(140, 35));
                     DrawOverlay(graphics, logo, new Point(1017, 1325), new Size(140, 35));
@@ -376,8 +372,9 @@ public static partial class ImageHandler
                     {
                         using var stickerBitmap = new Bitmap(stickers[index].Sticker!);
                         // Each sticker starts 30 px left and 25 px above its slot and is 320 px
-                        // wide against a 280 px slot, so it overhangs the photo's corner.
-                        DrawOverlay(graphics, stickerBitmap, new Point(slotPositions[index].X - 30, slotPositions[index].Y - 25),
+                        // wide against a 280 px slot, so it overhangs the photo's corner. DrawOverlay
+                        // takes the centre, hence the + 160.
+                        DrawOverlay(graphics, stickerBitmap, new Point(slotPositions[index].X - 30 + 160, slotPositions[index].Y - 25 + 160),
                             new Size(320, 320));
                     }
                 }
@@ -417,15 +414,15 @@ public static partial class ImageHandler
                 using var graphics = Graphics.FromImage(workspace);
                 graphics.Clear(Color.Transparent);
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
-                // If the list is empty or the first path is missing on disk, a fresh selfie is
-                // captured instead. File.Exists returns false for a null path, so a missing
+                // If the list is empty or the first path is missing on disk, the camera's last
+                // shot is used instead. File.Exists returns false for a null path, so a missing
                 // capture also leads here.
                 using var photo = FilterImage(!File.Exists(request.Captureds.FirstOrDefault()?.Path)
-                    ? Processes.SelfieCapture()
+                    ? MainViewModel.Instance.CameraLastImagePath
                     : request.Captureds[0].Path, request.FilterType);
 
                 // The photo fills the full width above y = 1210, where the text block starts.
-                DrawCapturedImage(graphics, photo, new Point(0, 0), new Size(1200, 1210), 0, true);
+                DrawCapturedImage(graphics, photo, new Point(600, 605), new Size(1200, 1210), 0, true);
                 DrawStrip(graphics, MainViewModel.Instance.SubGroupLogo, new Size(1200, 280), new Point(0, 1520));
 
                 using var brush = new SolidBrush(Color.Black);

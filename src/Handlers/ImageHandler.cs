@@ -3,6 +3,7 @@ using QRCoder;
 using SelfUI.Models;
 using SelfUI.ViewModel;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -316,6 +317,462 @@ namespace SelfUI.Handlers
             catch (Exception ex)
             {
                 return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+        }
+        #endregion
+        #region SelfiBoom
+        [LogAspect]
+        public static ImageProcessResponse SelfiBoom(ImageProcessRequest request)
+        {
+            var photos = new List<Bitmap>();
+            try
+            {
+                // Four 560x800 photos in a 2x2 grid, centred in the two halves, footer below.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 4);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var positions = new[] { new Point(300, 430), new Point(900, 430), new Point(300, 1270), new Point(900, 1270) };
+                foreach (var item in capturedImages)
+                    photos.Add(FilterImage(item.Path, request.FilterType));
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                {
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    for (int i = 0; i < positions.Length; i++)
+                        DrawCapturedImage(g, photos[i], positions[i], new Size(560, 800), 30);
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                            DrawOverlay(g, logo, new Point(150, 1735), transparent: false);
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1735), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1735), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1735), 0);
+                    }
+                    // Sticker slot i sits on the lower right corner of photo i.
+                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(180, 300), new Size(150, 150), transparent: false);
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+            finally
+            {
+                photos.ForEach(p => p.Dispose());
+            }
+        }
+        #endregion
+        #region SelfiLoop
+        [LogAspect]
+        public static ImageProcessResponse SelfiLoop(ImageProcessRequest request)
+        {
+            var photos = new List<Bitmap>();
+            try
+            {
+                // Three wide 1100x520 photos stacked in one column, footer below.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 3);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var positions = new[] { new Point(600, 300), new Point(600, 860), new Point(600, 1420) };
+                foreach (var item in capturedImages)
+                    photos.Add(FilterImage(item.Path, request.FilterType));
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                {
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    for (int i = 0; i < positions.Length; i++)
+                        DrawCapturedImage(g, photos[i], positions[i], new Size(1100, 520), 30);
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                            DrawOverlay(g, logo, new Point(150, 1740), transparent: false);
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1740), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1740), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1740), 0);
+                    }
+                    // Sticker slot i sits on the lower right corner of photo i.
+                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(430, 140), new Size(190, 190), transparent: false);
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+            finally
+            {
+                photos.ForEach(p => p.Dispose());
+            }
+        }
+        #endregion
+        #region SelfiWave
+        [LogAspect]
+        public static ImageProcessResponse SelfiWave(ImageProcessRequest request)
+        {
+            var photos = new List<Bitmap>();
+            try
+            {
+                // Three 700x520 photos swinging left, right, left down the sheet, footer below.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 3);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var positions = new[] { new Point(400, 300), new Point(800, 860), new Point(400, 1420) };
+                foreach (var item in capturedImages)
+                    photos.Add(FilterImage(item.Path, request.FilterType));
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                {
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    for (int i = 0; i < positions.Length; i++)
+                        DrawCapturedImage(g, photos[i], positions[i], new Size(700, 520), 30);
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                            DrawOverlay(g, logo, new Point(150, 1740), transparent: false);
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1740), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1740), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1740), 0);
+                    }
+                    // Sticker slot i sits on the lower right corner of photo i.
+                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(270, 180), new Size(150, 150), transparent: false);
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+            finally
+            {
+                photos.ForEach(p => p.Dispose());
+            }
+        }
+        #endregion
+        #region SelfiPrime
+        [LogAspect]
+        public static ImageProcessResponse SelfiPrime(ImageProcessRequest request)
+        {
+            var photos = new List<Bitmap>();
+            try
+            {
+                // Four 1000x380 photos in one column, the texts rotated along the right edge as in
+                // Selfi4Cut and the logo below.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 4);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var positions = new[] { new Point(560, 230), new Point(560, 640), new Point(560, 1050), new Point(560, 1460) };
+                foreach (var item in capturedImages)
+                    photos.Add(FilterImage(item.Path, request.FilterType));
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                {
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    for (int i = 0; i < positions.Length; i++)
+                        DrawCapturedImage(g, photos[i], positions[i], new Size(1000, 380), 0);
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                            DrawOverlay(g, logo, new Point(560, 1730), transparent: false);
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(1130, 1460), 270);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(1130, 845), 270);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1130, 230), 270);
+                    }
+                    // Sticker slot i sits on the lower right corner of photo i.
+                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(420, 110), new Size(140, 140), transparent: false);
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+            finally
+            {
+                photos.ForEach(p => p.Dispose());
+            }
+        }
+        #endregion
+        #region SelfiMix
+        [LogAspect]
+        public static ImageProcessResponse SelfiMix(ImageProcessRequest request)
+        {
+            var photos = new List<Bitmap>();
+            try
+            {
+                // Nine 360x480 photos in a 3x3 grid (columns 390 px, rows 540 px apart), footer below.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 9);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var positions = Enumerable.Range(0, 9).Select(i => new Point(210 + 390 * (i % 3), 290 + 540 * (i / 3))).ToArray();
+                foreach (var item in capturedImages)
+                    photos.Add(FilterImage(item.Path, request.FilterType));
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                {
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    for (int i = 0; i < positions.Length; i++)
+                        DrawCapturedImage(g, photos[i], positions[i], new Size(360, 480), 20);
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                            DrawOverlay(g, logo, new Point(150, 1710), transparent: false);
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1710), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1710), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1710), 0);
+                    }
+                    // Sticker slot i sits on the lower right corner of photo i.
+                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(120, 180), new Size(100, 100), transparent: false);
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+            finally
+            {
+                photos.ForEach(p => p.Dispose());
+            }
+        }
+        #endregion
+        #region SelfiCute
+        [LogAspect]
+        public static ImageProcessResponse SelfiCute(ImageProcessRequest request)
+        {
+            var photos = new List<Bitmap>();
+            try
+            {
+                // Five 540x500 photos as the five on a die: two rows of two with one in the middle,
+                // footer below.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 5);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var positions = new[] { new Point(310, 290), new Point(890, 290), new Point(600, 840), new Point(310, 1390), new Point(890, 1390) };
+                foreach (var item in capturedImages)
+                    photos.Add(FilterImage(item.Path, request.FilterType));
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                {
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    for (int i = 0; i < positions.Length; i++)
+                        DrawCapturedImage(g, photos[i], positions[i], new Size(540, 500), 40);
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                            DrawOverlay(g, logo, new Point(150, 1720), transparent: false);
+                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1720), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1720), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1720), 0);
+                    }
+                    // Sticker slot i sits on the lower right corner of photo i.
+                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(190, 170), new Size(130, 130), transparent: false);
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+            finally
+            {
+                photos.ForEach(p => p.Dispose());
+            }
+        }
+        #endregion
+        #region SelfiRoll
+        [LogAspect]
+        public static ImageProcessResponse SelfiRoll(ImageProcessRequest request)
+        {
+            var photos = new List<Bitmap>();
+            try
+            {
+                // Two identical strips (x=300 and x=900) of three 520x520 photos, so the sheet can
+                // be cut at x=600; texts rotated along each strip's right edge as in SelfiRetro.
+                var capturedImages = BuildCapturedSlots(request.Captureds, 3);
+                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
+                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var positions = new[] { new Point(300, 300), new Point(300, 860), new Point(300, 1420) };
+                foreach (var item in capturedImages)
+                    photos.Add(FilterImage(item.Path, request.FilterType));
+
+                var result = new Bitmap(1200, 1800);
+                using (Graphics g = Graphics.FromImage(result))
+                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                {
+                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
+                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
+                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
+                    {
+                        using (var printImage = new Bitmap(selectedTheme.Print))
+                            g.DrawImage(printImage, 0, 0, 1200, 1800);
+                    }
+
+                    g.SmoothingMode = SmoothingMode.AntiAlias;
+                    for (int i = 0; i < positions.Length; i++)
+                    {
+                        DrawCapturedImage(g, photos[i], positions[i], new Size(520, 520), 0);
+                        DrawCapturedImage(g, photos[i], positions[i] + new Size(600, 0), new Size(520, 520), 0);
+                    }
+                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    {
+                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
+                    }
+                    if (!request.IsPreview)
+                    {
+                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                        {
+                            DrawOverlay(g, logo, new Point(300, 1740), transparent: false);
+                            DrawOverlay(g, logo, new Point(900, 1740), transparent: false);
+                        }
+                        foreach (var x in new[] { 600 - 15, 1200 - 15 })
+                        {
+                            DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(x, 1420), 270);
+                            DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(x, 860), 270);
+                            DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(x, 300), 270);
+                        }
+                    }
+                    // Sticker slot i sits on the lower right corner of photo i, in both strips.
+                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
+                        using (var stickerImg = new Bitmap(item.Sticker))
+                        {
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(180, 180), new Size(150, 150), transparent: false);
+                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(780, 180), new Size(150, 150), transparent: false);
+                        }
+                }
+
+                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
+            }
+            catch (Exception ex)
+            {
+                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
+            }
+            finally
+            {
+                photos.ForEach(p => p.Dispose());
             }
         }
         #endregion

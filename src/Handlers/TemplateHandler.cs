@@ -26,7 +26,7 @@ namespace SelfUI.Handlers
         // FTP Credentials
         private const string FtpUsername = "FTP_USERNAME";
         private const string FtpPassword = "FTP_PASSWORD";
-        private const string FtpBaseIp = "ftp://203.0.113.10/SelfUI-Templates/";
+        private static readonly string FtpBaseIp = System.Configuration.ConfigurationManager.AppSettings["FtpBaseAddress"];
         #endregion
 
         #region Initialize Device Templates Method(s)
@@ -324,12 +324,12 @@ namespace SelfUI.Handlers
                     // These two menu types use their own server and local folders instead of the
                     // group folder; the same mapping is repeated in the loading loop below and
                     // both places must change together.
-                    menuFtpBase = $"ftp://203.0.113.10/SelfUI-Templates/Filmark/";
+                    menuFtpBase = $"{FtpBaseIp}Filmark/";
                     menuLocalBase = Path.Combine(LocalAppPath, "Resources", "Images", "Filmark");
                 }
                 else if (menu.Type == MENU_TYPES.SELFILOVE)
                 {
-                    menuFtpBase = $"ftp://203.0.113.10/SelfUI-Templates/Selfilove/";
+                    menuFtpBase = $"{FtpBaseIp}Selfilove/";
                     menuLocalBase = Path.Combine(LocalAppPath, "Resources", "Images", "Selfilove");
                 }
 

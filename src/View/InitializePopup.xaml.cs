@@ -78,6 +78,8 @@ namespace SelfUI.View
                         // The device is loaded even when the sync was skipped or failed, so a
                         // previously saved setup still lets the kiosk start offline.
                         ViewModel.MainViewModel.Instance.Device = LocalDBHandler.GetDevice();
+                        var deviceLanguage = ViewModel.MainViewModel.Instance.Device?.Language?.LanguageCode;
+                        if (!string.IsNullOrEmpty(deviceLanguage)) ViewModel.LanguageViewModel.Instance.CurrentLanguage = deviceLanguage;
                         LogHandler.Log("Device data loaded");
                     }
                     catch (Exception ex)

@@ -15,6 +15,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -2386,6 +2387,154 @@ PaymentType: {e.PaymentType}";
             {
                 LogHandler.Log($"Error: An unexpected error occurred during the upload process. Details: {ex.Message}", false);
             }
+        }
+        /// <summary>
+        /// Saves, margin-shifts and prints the current print image, then uploads it, shows the
+        /// printing popup and returns to the menu. Used by BiometricCameraPage and CapturedPopup.
+        /// Returns true when the print job was queued.
+        /// </summary>
+        [LogAspect]
+        public bool PrintImage()
+        {
+            var vm = this;
+
+            try
+            {
+                Player.Play(SOUND_TYPES.PRINT);
+
+                // Nothing is saved, printed or uploaded when no image has been captured; the click
+                // just plays the sound.
+                if (vm.OrginalPrintImage != null)
+                {
+                    // GetImageDecoders returns codec info carrying the same format GUID and is
+                    // used here as the JPEG encoder for all three saves, each at quality 100.
+                    var encoder = ImageCodecInfo.GetImageDecoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                    var encoderParameters = new EncoderParameters(1);
+                    encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)100);
+                    
+                    vm.OrginalPrintImage.Save(vm.OrginalPrintImagePath, encoder, encoderParameters);
+                    vm.OrginalPrintBiometricQRImage?.Save(vm.OrginalPrintBiometricQRImagePath, encoder, encoderParameters);
+
+                    int marginX = vm.Device.Printer.MarginX;
+                    int marginY = vm.Device.Printer.MarginY;
+
+                    // The canvas is enlarged by the printer margins so the offset image is not
+                    // clipped, e.g. a 600x800 image with margins 20 and 10 gives a 620x810 canvas.
+                    using (Bitmap bitmap = new Bitmap(vm.OrginalPrintImage.Width + marginX, vm.OrginalPrintImage.Height + marginY))
+                    {
+                        // 300 dpi is set so the printed size follows from the pixel count.
+                        bitmap.SetResolution(300f, 300f);
+                        using (Graphics graphics = Graphics.FromImage(bitmap))
+                        {
+                            graphics.Clear(Color.White);
+                            switch (vm.Device.Printer.Type)
+                            {
+                                case PRINTER_TYPES.DNP:
+                                    // DNP uses both margins; Kodak below uses only the horizontal
+                                    // one and leaves the extra height as white space at the
+                                    // bottom.
+                                    graphics.DrawImage(vm.OrginalPrintImage, new Rectangle(marginX, marginY, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                    break;
+                                case PRINTER_TYPES.KODAK:
+                                    graphics.DrawImage(vm.OrginalPrintImage, new Rectangle(marginX, 0, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                    break;
+                            }
+                        }
+                        // Kodak output is turned 90 degrees after drawing, so its margin ends up
+                        // on a different edge of the paper.
+                        if (vm.Device.Printer.Type == PRINTER_TYPES.KODAK)
+                            bitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
+                        
+                        bitmap.Save(vm.ShiftedPrintImagePath, encoder, encoderParameters);
+                    }
+
+                    bool isQueued = false;
+                    switch (vm.Device.Printer.Type)
+                    {
+                        case PRINTER_TYPES.DNP:
+                            Manager.DnpHandlers.DnpResult dnpCheck = Manager.DnpHandlers.DnpHandler.Check();
+                            if (dnpCheck.Success)
+                            {
+                                int count = dnpCheck.Count;
+                                int retry = 0;
+                                // A count of zero right after a successful check is queried up to
+                                // three more times; a failed recheck stops retrying. A final zero
+                                // leaves the stored paper count unchanged.
+                                while (count == 0 && retry < 3)
+                                {
+                                    retry++;
+                                    var check = Manager.DnpHandlers.DnpHandler.Check();
+                                    if (check.Success) count = check.Count; else break;
+                                }
+                                if (count > 0) vm.Device.RemainPaper = count;
+                                // The session is closed before printing, whatever the print
+                                // result.
+                                vm.CloseSession();
+                                var result = Manager.DnpHandlers.DnpHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false);
+                                if (result.Success) isQueued = true;
+                            }
+                            else
+                            {
+                                LogHandler.Log($"Dnp Printer Hata: {dnpCheck.Message}", true);
+                                NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, dnpCheck.Message, 60);
+                                popup.ShowDialog();
+                            }
+                            break;
+                        case PRINTER_TYPES.KODAK:
+                            Manager.KodakHandlers.KodakResult kodakCheck = Manager.KodakHandlers.KodakHandler.Check();
+                            if (kodakCheck.Success)
+                            {
+                                int count = kodakCheck.Count;
+                                int retry = 0;
+                                while (count == 0 && retry < 3)
+                                {
+                                    retry++;
+                                    var check = Manager.KodakHandlers.KodakHandler.Check();
+                                    if (check.Success) count = check.Count; else break;
+                                }
+                                if (count > 0) vm.Device.RemainPaper = count;
+                                vm.CloseSession();
+                                var result = Manager.KodakHandlers.KodakHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false);
+                                if (result.Success) isQueued = true;
+                            }
+                            else
+                            {
+                                LogHandler.Log($"Kodak Printer Hata: {kodakCheck.Message}", true);
+                                NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, kodakCheck.Message, 60);
+                                popup.ShowDialog();
+                            }
+                            break;
+                    }
+
+                    // Upload, the printing popup and moving to the next page happen only when the
+                    // print job was accepted; a failed print stays on this page without a message.
+                    if (isQueued)
+                    {
+                        // Not awaited, so the upload runs while the printing popup is shown.
+                        vm.UploadImageAsync();
+                        PrinterPopup printerPopup = new PrinterPopup();
+                        printerPopup.ShowDialog();
+                        vm.NextCameraPage();
+                    }
+                    return isQueued;
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any exception is logged only; the customer sees no error and stays on this page.
+                LogHandler.Log($"An error occurred during the print process: {ex.Message}", false);
+            }
+            return false;
+        }
+        /// <summary>
+        /// A photo sent from the phone goes through the same processing as a Logitech shot: saved
+        /// in the captures folder, added to Captureds, and the counter follows.
+        /// </summary>
+        [LogAspect]
+        public void AddUploadedPhoto(byte[] photo)
+        {
+            using (var memoryS = new MemoryStream(photo))
+                Instance_OnSnapshot(new Bitmap(memoryS));
         }
         [LogAspect]
         public Dictionary<MENU_TYPES, int> GetThreasHolds()

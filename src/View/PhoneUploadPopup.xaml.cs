@@ -1,0 +1,129 @@
+using QRCoder;
+using SelfUI.Base;
+using SelfUI.Enums;
+using SelfUI.Handlers;
+using SelfUI.Utilities;
+using SelfUI.ViewModel;
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using System.Windows.Threading;
+
+namespace SelfUI.View
+{
+    /// <summary>
+    /// Telefondan fotoğraf yükleme: cihazın yükleme adresinin QR'ını gösterir, fotoğraf gelene ya da
+    /// süre dolana kadar sunucuyu yoklar. Fotoğraf gelirse true, süre dolar ya da iptal edilirse false.
+    /// </summary>
+    public partial class PhoneUploadPopup : BasePopup
+    {
+        private DispatcherTimer Timer { get; set; }
+        private int _remainingSeconds = 120;
+        private bool _isChecking = false;
+
+        public PhoneUploadPopup()
+        {
+            InitializeComponent();
+            DataContext = MainViewModel.Instance;
+        }
+
+        [LogAspect]
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                string url = ApiHandler.GetPhoneUploadUrl(MainViewModel.Instance.Device.Id);
+                using (var generator = new QRCodeGenerator())
+                using (var data = generator.CreateQrCode(url, QRCodeGenerator.ECCLevel.Q))
+                using (var memoryS = new MemoryStream(new PngByteQRCode(data).GetGraphic(10)))
+                {
+                    var bitmapImage = new BitmapImage();
+                    bitmapImage.BeginInit();
+                    bitmapImage.StreamSource = memoryS;
+                    bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                    bitmapImage.EndInit();
+                    bitmapImage.Freeze();
+                    MainViewModel.Instance.PhoneQR = bitmapImage;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHandler.Log($"An error occurred in {nameof(PhoneUploadPopup)} QR: {ex.Message}", false);
+            }
+
+            CountdownText.Text = _remainingSeconds.ToString();
+            if (Timer == null)
+            {
+                Timer = new DispatcherTimer() { Interval = TimeSpan.FromSeconds(1) };
+                Timer.Tick += Timer_Tick;
+                Timer.Start();
+            }
+        }
+
+        [LogAspect]
+        private void Window_Unloaded(object sender, RoutedEventArgs e)
+        {
+            StopTimer();
+        }
+
+        /// <summary>
+        /// Every second counts down and, unless a check is still running, asks the server whether
+        /// the phone has sent a photo. A photo is handled as a camera shot.
+        /// </summary>
+        [LogAspect]
+        private async void Timer_Tick(object sender, EventArgs e)
+        {
+            _remainingSeconds--;
+            CountdownText.Text = _remainingSeconds.ToString();
+            if (_remainingSeconds <= 0)
+            {
+                StopTimer();
+                DialogResult = false;
+                Close();
+                return;
+            }
+
+            if (_isChecking) return;
+            _isChecking = true;
+            try
+            {
+                byte[] photo = await ApiHandler.GetPhoneUploadAsync(MainViewModel.Instance.Device.Id);
+                // Closed by cancel or timeout while the request was running.
+                if (Timer == null || photo == null) return;
+
+                StopTimer();
+                MainViewModel.Instance.AddUploadedPhoto(photo);
+                DialogResult = true;
+                Close();
+            }
+            catch (Exception ex)
+            {
+                LogHandler.Log($"An error occurred in {nameof(PhoneUploadPopup)} poll: {ex.Message}", false);
+            }
+            finally
+            {
+                _isChecking = false;
+            }
+        }
+
+        [LogAspect]
+        private void BtnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            Player.Play(SOUND_TYPES.CLICK);
+            StopTimer();
+            DialogResult = false;
+            Close();
+        }
+
+        private void StopTimer()
+        {
+            if (Timer != null)
+            {
+                Timer.Stop();
+                Timer.Tick -= Timer_Tick;
+                Timer = null;
+            }
+        }
+    }
+}

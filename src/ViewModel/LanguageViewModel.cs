@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+using SelfUI.Base;
+using SelfUI.Handlers;
+
+namespace SelfUI.ViewModel
+{
+    /// <summary>
+    /// The screen language and the texts of Resources/Languages/translations.json
+    /// ({ "Key": { "tr": "...", "en": "..." } }).
+    /// </summary>
+    public class LanguageViewModel : ViewModelBase
+    {
+        public static LanguageViewModel Instance { get; } = new LanguageViewModel();
+
+        private readonly Dictionary<string, Dictionary<string, string>> _translations;
+
+        private LanguageViewModel()
+        {
+            try
+            {
+                var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", "Languages", "translations.json");
+                _translations = JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(path));
+            }
+            catch (Exception ex)
+            {
+                LogHandler.Log($"Translations could not be read: {ex.Message}");
+            }
+            _translations = _translations ?? new Dictionary<string, Dictionary<string, string>>();
+        }
+
+        private string _currentLanguage = "tr";
+        public string CurrentLanguage
+        {
+            get => _currentLanguage;
+            set { _currentLanguage = value; OnPropertyChanged(); }
+        }
+
+        // A key without a text in the current language falls back to English, then to the key itself.
+        public string Translate(string key)
+        {
+            if (key == null)
+                return "";
+            if (!_translations.TryGetValue(key, out var texts) || texts == null)
+                return key;
+            var language = (CurrentLanguage ?? "").ToLowerInvariant();
+            if (texts.TryGetValue(language, out var text) || texts.TryGetValue("en", out text))
+                return text;
+            return key;
+        }
+    }
+}
