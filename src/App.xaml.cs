@@ -135,6 +135,7 @@ namespace SelfUI
 
             try { _computer?.Close(); } catch { }
 
+            MainViewModel.Instance.StopDevices();
             MainViewModel.Instance.ClearCache();
 
             try

@@ -320,336 +320,80 @@ namespace SelfUI.Handlers
             }
         }
         #endregion
-        #region SelfiBoom
+        #region SelfiBoom, SelfiLoop, SelfiWave, SelfiPrime, SelfiMix, SelfiCute, SelfiRoll
+        // These layouts share the shape of Selfi4Cut and differ only in where the photos, stickers,
+        // logo and texts go; DrawLayout draws them.
         [LogAspect]
         public static ImageProcessResponse SelfiBoom(ImageProcessRequest request)
-        {
-            var photos = new List<Bitmap>();
-            try
-            {
-                // Four 560x800 photos in a 2x2 grid, centred in the two halves, footer below.
-                var capturedImages = BuildCapturedSlots(request.Captureds, 4);
-                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
-                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
-                var positions = new[] { new Point(300, 430), new Point(900, 430), new Point(300, 1270), new Point(900, 1270) };
-                foreach (var item in capturedImages)
-                    photos.Add(FilterImage(item.Path, request.FilterType));
+            // Four 560x800 photos in a 2x2 grid, footer below.
+            => DrawLayout(request, new[] { new Point(300, 430), new Point(900, 430), new Point(300, 1270), new Point(900, 1270) },
+                new Size(560, 800), 30, new Size(180, 300), 150, Footer(1735));
 
-                var result = new Bitmap(1200, 1800);
-                using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
-                {
-                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
-                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
-                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
-                    {
-                        using (var printImage = new Bitmap(selectedTheme.Print))
-                            g.DrawImage(printImage, 0, 0, 1200, 1800);
-                    }
-
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-                    for (int i = 0; i < positions.Length; i++)
-                        DrawCapturedImage(g, photos[i], positions[i], new Size(560, 800), 30);
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
-                    {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
-                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
-                    }
-                    if (!request.IsPreview)
-                    {
-                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
-                            DrawOverlay(g, logo, new Point(150, 1735), transparent: false);
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1735), 0);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1735), 0);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1735), 0);
-                    }
-                    // Sticker slot i sits on the lower right corner of photo i.
-                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
-                        using (var stickerImg = new Bitmap(item.Sticker))
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(180, 300), new Size(150, 150), transparent: false);
-                }
-
-                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
-                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
-            }
-            catch (Exception ex)
-            {
-                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
-            }
-            finally
-            {
-                photos.ForEach(p => p.Dispose());
-            }
-        }
-        #endregion
-        #region SelfiLoop
         [LogAspect]
         public static ImageProcessResponse SelfiLoop(ImageProcessRequest request)
-        {
-            var photos = new List<Bitmap>();
-            try
-            {
-                // Three wide 1100x520 photos stacked in one column, footer below.
-                var capturedImages = BuildCapturedSlots(request.Captureds, 3);
-                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
-                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
-                var positions = new[] { new Point(600, 300), new Point(600, 860), new Point(600, 1420) };
-                foreach (var item in capturedImages)
-                    photos.Add(FilterImage(item.Path, request.FilterType));
+            // Three wide 1100x520 photos stacked in one column, footer below.
+            => DrawLayout(request, new[] { new Point(600, 300), new Point(600, 860), new Point(600, 1420) },
+                new Size(1100, 520), 30, new Size(430, 140), 190, Footer(1740));
 
-                var result = new Bitmap(1200, 1800);
-                using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
-                {
-                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
-                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
-                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
-                    {
-                        using (var printImage = new Bitmap(selectedTheme.Print))
-                            g.DrawImage(printImage, 0, 0, 1200, 1800);
-                    }
-
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-                    for (int i = 0; i < positions.Length; i++)
-                        DrawCapturedImage(g, photos[i], positions[i], new Size(1100, 520), 30);
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
-                    {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
-                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
-                    }
-                    if (!request.IsPreview)
-                    {
-                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
-                            DrawOverlay(g, logo, new Point(150, 1740), transparent: false);
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1740), 0);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1740), 0);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1740), 0);
-                    }
-                    // Sticker slot i sits on the lower right corner of photo i.
-                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
-                        using (var stickerImg = new Bitmap(item.Sticker))
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(430, 140), new Size(190, 190), transparent: false);
-                }
-
-                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
-                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
-            }
-            catch (Exception ex)
-            {
-                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
-            }
-            finally
-            {
-                photos.ForEach(p => p.Dispose());
-            }
-        }
-        #endregion
-        #region SelfiWave
         [LogAspect]
         public static ImageProcessResponse SelfiWave(ImageProcessRequest request)
-        {
-            var photos = new List<Bitmap>();
-            try
-            {
-                // Three 700x520 photos swinging left, right, left down the sheet, footer below.
-                var capturedImages = BuildCapturedSlots(request.Captureds, 3);
-                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
-                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
-                var positions = new[] { new Point(400, 300), new Point(800, 860), new Point(400, 1420) };
-                foreach (var item in capturedImages)
-                    photos.Add(FilterImage(item.Path, request.FilterType));
+            // Three 700x520 photos swinging left, right, left down the sheet, footer below.
+            => DrawLayout(request, new[] { new Point(400, 300), new Point(800, 860), new Point(400, 1420) },
+                new Size(700, 520), 30, new Size(270, 180), 150, Footer(1740));
 
-                var result = new Bitmap(1200, 1800);
-                using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
-                {
-                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
-                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
-                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
-                    {
-                        using (var printImage = new Bitmap(selectedTheme.Print))
-                            g.DrawImage(printImage, 0, 0, 1200, 1800);
-                    }
-
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-                    for (int i = 0; i < positions.Length; i++)
-                        DrawCapturedImage(g, photos[i], positions[i], new Size(700, 520), 30);
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
-                    {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
-                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
-                    }
-                    if (!request.IsPreview)
-                    {
-                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
-                            DrawOverlay(g, logo, new Point(150, 1740), transparent: false);
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1740), 0);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1740), 0);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1740), 0);
-                    }
-                    // Sticker slot i sits on the lower right corner of photo i.
-                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
-                        using (var stickerImg = new Bitmap(item.Sticker))
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(270, 180), new Size(150, 150), transparent: false);
-                }
-
-                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
-                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
-            }
-            catch (Exception ex)
-            {
-                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
-            }
-            finally
-            {
-                photos.ForEach(p => p.Dispose());
-            }
-        }
-        #endregion
-        #region SelfiPrime
         [LogAspect]
         public static ImageProcessResponse SelfiPrime(ImageProcessRequest request)
-        {
-            var photos = new List<Bitmap>();
-            try
-            {
-                // Four 1000x380 photos in one column, the texts rotated along the right edge as in
-                // Selfi4Cut and the logo below.
-                var capturedImages = BuildCapturedSlots(request.Captureds, 4);
-                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
-                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
-                var positions = new[] { new Point(560, 230), new Point(560, 640), new Point(560, 1050), new Point(560, 1460) };
-                foreach (var item in capturedImages)
-                    photos.Add(FilterImage(item.Path, request.FilterType));
-
-                var result = new Bitmap(1200, 1800);
-                using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+            // Four 1000x380 photos in one column, the texts rotated along the right edge as in
+            // Selfi4Cut and the logo below.
+            => DrawLayout(request, new[] { new Point(560, 230), new Point(560, 640), new Point(560, 1050), new Point(560, 1460) },
+                new Size(1000, 380), 0, new Size(420, 110), 140, (g, brush, text) =>
                 {
-                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
-                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
-                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
-                    {
-                        using (var printImage = new Bitmap(selectedTheme.Print))
-                            g.DrawImage(printImage, 0, 0, 1200, 1800);
-                    }
+                    DrawLogo(g, new Point(560, 1730));
+                    DrawTexts(g, text, brush, 270, new PointF(1130, 1460), new PointF(1130, 845), new PointF(1130, 230));
+                });
 
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-                    for (int i = 0; i < positions.Length; i++)
-                        DrawCapturedImage(g, photos[i], positions[i], new Size(1000, 380), 0);
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
-                    {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
-                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
-                    }
-                    if (!request.IsPreview)
-                    {
-                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
-                            DrawOverlay(g, logo, new Point(560, 1730), transparent: false);
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(1130, 1460), 270);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(1130, 845), 270);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1130, 230), 270);
-                    }
-                    // Sticker slot i sits on the lower right corner of photo i.
-                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
-                        using (var stickerImg = new Bitmap(item.Sticker))
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(420, 110), new Size(140, 140), transparent: false);
-                }
-
-                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
-                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
-            }
-            catch (Exception ex)
-            {
-                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
-            }
-            finally
-            {
-                photos.ForEach(p => p.Dispose());
-            }
-        }
-        #endregion
-        #region SelfiMix
         [LogAspect]
         public static ImageProcessResponse SelfiMix(ImageProcessRequest request)
-        {
-            var photos = new List<Bitmap>();
-            try
-            {
-                // Nine 360x480 photos in a 3x3 grid (columns 390 px, rows 540 px apart), footer below.
-                var capturedImages = BuildCapturedSlots(request.Captureds, 9);
-                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
-                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
-                var positions = Enumerable.Range(0, 9).Select(i => new Point(210 + 390 * (i % 3), 290 + 540 * (i / 3))).ToArray();
-                foreach (var item in capturedImages)
-                    photos.Add(FilterImage(item.Path, request.FilterType));
+            // Nine 360x480 photos in a 3x3 grid (columns 390 px, rows 540 px apart), footer below.
+            => DrawLayout(request, Enumerable.Range(0, 9).Select(i => new Point(210 + 390 * (i % 3), 290 + 540 * (i / 3))).ToArray(),
+                new Size(360, 480), 20, new Size(120, 180), 100, Footer(1710));
 
-                var result = new Bitmap(1200, 1800);
-                using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
-                {
-                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
-                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
-                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
-                    {
-                        using (var printImage = new Bitmap(selectedTheme.Print))
-                            g.DrawImage(printImage, 0, 0, 1200, 1800);
-                    }
-
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-                    for (int i = 0; i < positions.Length; i++)
-                        DrawCapturedImage(g, photos[i], positions[i], new Size(360, 480), 20);
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
-                    {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
-                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
-                    }
-                    if (!request.IsPreview)
-                    {
-                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
-                            DrawOverlay(g, logo, new Point(150, 1710), transparent: false);
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1710), 0);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1710), 0);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1710), 0);
-                    }
-                    // Sticker slot i sits on the lower right corner of photo i.
-                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
-                        using (var stickerImg = new Bitmap(item.Sticker))
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(120, 180), new Size(100, 100), transparent: false);
-                }
-
-                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
-                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
-            }
-            catch (Exception ex)
-            {
-                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
-            }
-            finally
-            {
-                photos.ForEach(p => p.Dispose());
-            }
-        }
-        #endregion
-        #region SelfiCute
         [LogAspect]
         public static ImageProcessResponse SelfiCute(ImageProcessRequest request)
+            // Five 540x500 photos as the five on a die: two rows of two with one in the middle,
+            // footer below.
+            => DrawLayout(request, new[] { new Point(310, 290), new Point(890, 290), new Point(600, 840), new Point(310, 1390), new Point(890, 1390) },
+                new Size(540, 500), 40, new Size(190, 170), 130, Footer(1720));
+
+        [LogAspect]
+        public static ImageProcessResponse SelfiRoll(ImageProcessRequest request)
+            // Two identical strips (x=300 and x=900) of three 520x520 photos, so the sheet can be
+            // cut at x=600; texts rotated along each strip's right edge as in SelfiRetro.
+            => DrawLayout(request, new[] { new Point(300, 300), new Point(300, 860), new Point(300, 1420) },
+                new Size(520, 520), 0, new Size(180, 180), 150, (g, brush, text) =>
+                {
+                    DrawLogo(g, new Point(300, 1740), new Point(900, 1740));
+                    foreach (var x in new[] { 600 - 15, 1200 - 15 })
+                        DrawTexts(g, text, brush, 270, new PointF(x, 1420), new PointF(x, 860), new PointF(x, 300));
+                }, copyOffset: 600);
+
+        /// <summary>
+        /// Background colour of the selected palette, the selected theme's print behind the photos,
+        /// the photos (box centres at positions, and again copyOffset px to the right when it is set),
+        /// the menu's layer on top, the footer (logo and texts) and QR only on a final print, and
+        /// sticker slot i on the lower right corner of photo i.
+        /// </summary>
+        private static ImageProcessResponse DrawLayout(ImageProcessRequest request, Point[] positions, Size box, int radius,
+            Size stickerOffset, int stickerSize, Action<Graphics, Brush, string> footer, int copyOffset = 0)
         {
             var photos = new List<Bitmap>();
             try
             {
-                // Five 540x500 photos as the five on a die: two rows of two with one in the middle,
-                // footer below.
-                var capturedImages = BuildCapturedSlots(request.Captureds, 5);
+                var capturedImages = BuildCapturedSlots(request.Captureds, positions.Length);
                 var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
                 var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
-                var positions = new[] { new Point(310, 290), new Point(890, 290), new Point(600, 840), new Point(310, 1390), new Point(890, 1390) };
+                var copies = copyOffset > 0 ? new[] { new Size(0, 0), new Size(copyOffset, 0) } : new[] { new Size(0, 0) };
                 foreach (var item in capturedImages)
                     photos.Add(FilterImage(item.Path, request.FilterType));
 
@@ -667,24 +411,19 @@ namespace SelfUI.Handlers
 
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     for (int i = 0; i < positions.Length; i++)
-                        DrawCapturedImage(g, photos[i], positions[i], new Size(540, 500), 40);
+                        foreach (var copy in copies)
+                            DrawCapturedImage(g, photos[i], positions[i] + copy, box, radius);
                     if (!string.IsNullOrEmpty(selectedLayer?.Layer))
                     {
                         using (var layerImage = new Bitmap(selectedLayer.Layer))
                             g.DrawImage(layerImage, 0, 0, 1200, 1800);
                     }
                     if (!request.IsPreview)
-                    {
-                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
-                            DrawOverlay(g, logo, new Point(150, 1720), transparent: false);
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(450, 1720), 0);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(750, 1720), 0);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1050, 1720), 0);
-                    }
-                    // Sticker slot i sits on the lower right corner of photo i.
+                        footer(g, gubrak, request.Text);
                     foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
                         using (var stickerImg = new Bitmap(item.Sticker))
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(190, 170), new Size(130, 130), transparent: false);
+                            foreach (var copy in copies)
+                                DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + stickerOffset + copy, new Size(stickerSize, stickerSize), transparent: false);
                 }
 
                 Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
@@ -699,81 +438,27 @@ namespace SelfUI.Handlers
                 photos.ForEach(p => p.Dispose());
             }
         }
-        #endregion
-        #region SelfiRoll
-        [LogAspect]
-        public static ImageProcessResponse SelfiRoll(ImageProcessRequest request)
+
+        // The logo, the date line, the device name and the web address along the bottom at y.
+        private static Action<Graphics, Brush, string> Footer(int y) => (g, brush, text) =>
         {
-            var photos = new List<Bitmap>();
-            try
-            {
-                // Two identical strips (x=300 and x=900) of three 520x520 photos, so the sheet can
-                // be cut at x=600; texts rotated along each strip's right edge as in SelfiRetro.
-                var capturedImages = BuildCapturedSlots(request.Captureds, 3);
-                var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
-                var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
-                var positions = new[] { new Point(300, 300), new Point(300, 860), new Point(300, 1420) };
-                foreach (var item in capturedImages)
-                    photos.Add(FilterImage(item.Path, request.FilterType));
+            DrawLogo(g, new Point(150, y));
+            DrawTexts(g, text, brush, 0, new PointF(450, y), new PointF(750, y), new PointF(1050, y));
+        };
 
-                var result = new Bitmap(1200, 1800);
-                using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
-                {
-                    if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
-                        g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
-                    if (!string.IsNullOrEmpty(selectedTheme?.Print))
-                    {
-                        using (var printImage = new Bitmap(selectedTheme.Print))
-                            g.DrawImage(printImage, 0, 0, 1200, 1800);
-                    }
+        private static void DrawLogo(Graphics g, params Point[] positions)
+        {
+            using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
+                foreach (var position in positions)
+                    DrawOverlay(g, logo, position, transparent: false);
+        }
 
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-                    for (int i = 0; i < positions.Length; i++)
-                    {
-                        DrawCapturedImage(g, photos[i], positions[i], new Size(520, 520), 0);
-                        DrawCapturedImage(g, photos[i], positions[i] + new Size(600, 0), new Size(520, 520), 0);
-                    }
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
-                    {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
-                            g.DrawImage(layerImage, 0, 0, 1200, 1800);
-                    }
-                    if (!request.IsPreview)
-                    {
-                        using (var logo = new Bitmap(MainViewModel.Instance.PrintPaperLogo))
-                        {
-                            DrawOverlay(g, logo, new Point(300, 1740), transparent: false);
-                            DrawOverlay(g, logo, new Point(900, 1740), transparent: false);
-                        }
-                        foreach (var x in new[] { 600 - 15, 1200 - 15 })
-                        {
-                            DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(x, 1420), 270);
-                            DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(x, 860), 270);
-                            DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(x, 300), 270);
-                        }
-                    }
-                    // Sticker slot i sits on the lower right corner of photo i, in both strips.
-                    foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
-                        using (var stickerImg = new Bitmap(item.Sticker))
-                        {
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(180, 180), new Size(150, 150), transparent: false);
-                            DrawOverlay(g, stickerImg, positions[item.SlotIndex.Value] + new Size(780, 180), new Size(150, 150), transparent: false);
-                        }
-                }
-
-                Bitmap qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
-                return new ImageProcessResponse { Success = true, Image = result, QR = qrCode, Message = "Success" };
-            }
-            catch (Exception ex)
-            {
-                return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
-            }
-            finally
-            {
-                photos.ForEach(p => p.Dispose());
-            }
+        // The date line, the device name and the web address, centred at the three points.
+        private static void DrawTexts(Graphics g, string text, Brush brush, int angle, PointF textAt, PointF deviceAt, PointF domainAt)
+        {
+            DrawTextCentered(g, text, _font14, brush, textAt, angle);
+            DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, brush, deviceAt, angle);
+            DrawTextCentered(g, ApiHandler.DomainName, _font14, brush, domainAt, angle);
         }
         #endregion
     }

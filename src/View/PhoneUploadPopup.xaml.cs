@@ -1,13 +1,10 @@
-using QRCoder;
 using SelfUI.Base;
 using SelfUI.Enums;
 using SelfUI.Handlers;
 using SelfUI.Utilities;
 using SelfUI.ViewModel;
 using System;
-using System.IO;
 using System.Windows;
-using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
 namespace SelfUI.View
@@ -33,19 +30,7 @@ namespace SelfUI.View
         {
             try
             {
-                string url = ApiHandler.GetPhoneUploadUrl(MainViewModel.Instance.Device.Id);
-                using (var generator = new QRCodeGenerator())
-                using (var data = generator.CreateQrCode(url, QRCodeGenerator.ECCLevel.Q))
-                using (var memoryS = new MemoryStream(new PngByteQRCode(data).GetGraphic(10)))
-                {
-                    var bitmapImage = new BitmapImage();
-                    bitmapImage.BeginInit();
-                    bitmapImage.StreamSource = memoryS;
-                    bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmapImage.EndInit();
-                    bitmapImage.Freeze();
-                    MainViewModel.Instance.PhoneQR = bitmapImage;
-                }
+                MainViewModel.Instance.PhoneQR = ImageHandler.GenerateQRImage(ApiHandler.GetPhoneUploadUrl(MainViewModel.Instance.Device.Id));
             }
             catch (Exception ex)
             {

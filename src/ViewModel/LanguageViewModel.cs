@@ -38,15 +38,13 @@ namespace SelfUI.ViewModel
             set { _currentLanguage = value; OnPropertyChanged(); }
         }
 
-        // A key without a text in the current language falls back to English, then to the key itself.
+        // A key without a text in the current language comes back as itself.
         public string Translate(string key)
         {
             if (key == null)
                 return "";
-            if (!_translations.TryGetValue(key, out var texts) || texts == null)
-                return key;
-            var language = (CurrentLanguage ?? "").ToLowerInvariant();
-            if (texts.TryGetValue(language, out var text) || texts.TryGetValue("en", out text))
+            if (_translations.TryGetValue(key, out var texts) && texts != null
+                && texts.TryGetValue((CurrentLanguage ?? "").ToLowerInvariant(), out var text))
                 return text;
             return key;
         }

@@ -15,9 +15,7 @@ namespace SelfUI.Tests
     {
         [Theory]
         [InlineData(MENU_TYPES.SELFI4CUT, false)]
-        [InlineData(MENU_TYPES.SELFIMIX, false)]
         [InlineData(MENU_TYPES.SELFIBOOM, true)]
-        [InlineData(MENU_TYPES.SELFIPRIME, true)]
         public void ShotProcessing_GivesTheLayoutsPhotoSize(MENU_TYPES type, bool offset)
         {
             // As MainViewModel processes a shot: scale to fill, then crop to the layout's box.

@@ -25,9 +25,9 @@ namespace SelfUI.Tests
                 Assert.Equal("Cash", vm.Translate("Cash"));
                 Assert.Equal("Look at the camera", vm.Translate("LookAtCamera"));
 
-                // A language without texts falls back to English; unknown and null keys to the key and "".
+                // A language without texts and an unknown key give the key; a null key gives "".
                 vm.CurrentLanguage = "xx";
-                Assert.Equal("Payment failed", vm.Translate("PaymentError"));
+                Assert.Equal("PaymentError", vm.Translate("PaymentError"));
                 Assert.Equal("NoSuchKey", vm.Translate("NoSuchKey"));
                 Assert.Equal("", vm.Translate(null));
             }
