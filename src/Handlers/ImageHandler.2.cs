@@ -437,7 +437,7 @@ public static partial class ImageHandler
                 graphics.RotateTransform(-20.9f);
 
                 // The passport QR is larger than the strip layouts' 130 px, at 300×300.
-                var result = request.IsPreview ? null : GenerateQRCode(request.ImageId, 300, 300);
+                var result = GenerateQRCode(request.ImageId, 300, 300);
                 return new ImageProcessResponse
                 {
                     Success = true,

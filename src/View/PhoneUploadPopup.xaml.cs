@@ -11,7 +11,8 @@ namespace SelfUI.View
 {
     /// <summary>
     /// Telefondan fotoğraf yükleme: cihazın yükleme adresinin QR'ını gösterir, fotoğraf gelene ya da
-    /// süre dolana kadar sunucuyu yoklar. Fotoğraf gelirse true, süre dolar ya da iptal edilirse false.
+    /// süre dolana kadar sunucuyu yoklar. Oturumda gereken fotoğraflar gelince true, süre dolar ya da
+    /// iptal edilirse false.
     /// </summary>
     public partial class PhoneUploadPopup : BasePopup
     {
@@ -77,10 +78,21 @@ namespace SelfUI.View
                 // Closed by cancel or timeout while the request was running.
                 if (Timer == null || photo == null) return;
 
-                StopTimer();
+                Timer.Stop();
                 MainViewModel.Instance.AddUploadedPhoto(photo);
-                DialogResult = true;
-                Close();
+                // The popup stays open until the session has the photos the camera page moves on
+                // at: one for PASSPHOTO, nine otherwise.
+                int needed = MainViewModel.Instance.Menu.Type == MENU_TYPES.PASSPHOTO ? 1 : 9;
+                if (MainViewModel.Instance.Captureds.Count >= needed)
+                {
+                    StopTimer();
+                    DialogResult = true;
+                    Close();
+                    return;
+                }
+                _remainingSeconds = 120;
+                CountdownText.Text = _remainingSeconds.ToString();
+                Timer.Start();
             }
             catch (Exception ex)
             {

@@ -1295,9 +1295,6 @@ namespace SelfUI.ViewModel
                             CurrentPage = new CameraPage();
                             GeneratePreview(false);
                         }
-                        // The camera and lights are opened only after the target page is set, so
-                        // live-view frames have somewhere to render.
-                        OpenSession();
                         IsFlowCompleted = true;
                     });
                 }
@@ -1397,7 +1394,6 @@ PaymentType: {e.PaymentType}";
                             CurrentPage = new CameraPage();
                             GeneratePreview(false);
                         }
-                        OpenSession();
                         IsFlowCompleted = true;
                     });
                 }
@@ -2027,7 +2023,7 @@ PaymentType: {e.PaymentType}";
                 var size = ImageHandler.GetCapturedSizes(Menu.Type)
                     .FirstOrDefault();
 
-                using (var img = new Bitmap(fileName))
+                using (var img = new Bitmap(new MemoryStream(File.ReadAllBytes(fileName))))
                 {
                     // The downloaded file is overwritten with a mirrored, scaled and
                     // centre-cropped version at the menu's size.
