@@ -135,7 +135,6 @@ namespace SelfUI
 
             try { _computer?.Close(); } catch { }
 
-            MainViewModel.Instance.StopDevices();
             MainViewModel.Instance.ClearCache();
 
             try
@@ -421,7 +420,7 @@ namespace SelfUI
                 try
                 {
                     string timestamp = DateTime.Now.Ticks.ToString();
-                    string url = $"https://updates.example/SelfUI/version.json?t={timestamp}";
+                    string url = $"{System.Configuration.ConfigurationManager.AppSettings["UpdateAddress"]}?t={timestamp}";
 
                     AutoUpdater.Start(url);
                 }

@@ -84,7 +84,7 @@ namespace SelfUI.Handlers
         private static void InitializeMenuTemplates(DeviceModel deviceModel)
         {
             string groupName = GetGroupName(deviceModel);
-            foreach (var menu in deviceModel.Menus)
+            foreach (var menu in deviceModel.Menus.Concat(deviceModel.OtherMenus))
             {
                 // A menu type not listed keeps an empty name, and its ImagePath and ProductPath
                 // stay unchanged.

@@ -118,7 +118,8 @@ namespace SelfUI.ViewModel
         }
         public event Action PreviewAnimationRequested;
         /// <summary>
-        /// Every page change resets the idle countdown to 60 seconds. Entering the menu page wipes
+        /// Every page change resets the idle countdown to 60 seconds and, with no popup open,
+        /// disables it on the menu page and enables it elsewhere. Entering the menu page wipes
         /// the previous customer's session through ClearCache. Entering the camera page resets
         /// selections and picks a default layout decoration.
         /// </summary>
@@ -129,6 +130,10 @@ namespace SelfUI.ViewModel
             {
                 _currentPage = value;
                 RemainTime = 60;
+                // With no popup open, the idle timer follows the page as in PopupClosed: off on
+                // the menu page, on elsewhere.
+                if (ActivePopupCount == 0)
+                    IsRemainTimeEnable = !(_currentPage is MenuPage);
                 if (_currentPage is MenuPage)
                     ClearCache();
                 if (_currentPage is CameraPage)

@@ -1,7 +1,8 @@
 // Stand-in for the maker's backend (the API behind SelfUI.Handlers.ApiHandler): serves the devices
 // and their tables from data/devices.json, records everything the kiosk posts (in memory and as
 // JSON lines under <data>/posted, uploads under <data>/uploads), keeps remote restart flags and
-// takes photos posted from a phone for a device.
+// takes photos posted from a phone for a device. GET version.json serves the updater's app-cast
+// from <data>/version.json.
 // Usage: SelfUI.Server.exe [prefix=http://127.0.0.1:5080/api/] [dataFolder=data beside the exe]
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -85,6 +86,9 @@ namespace SelfUI.Server
                 {
                     case "GET ping":
                         WriteJson(response, new { Time = DateTime.Now });
+                        break;
+                    case "GET version.json":
+                        WriteText(response, "application/json", File.ReadAllText(Path.Combine(_dataFolder, "version.json")));
                         break;
                     case "GET devices":
                         WriteJson(response, _devices.Select(d => new { Id = (int)d["Id"], DeviceName = (string)d["DeviceName"] }));

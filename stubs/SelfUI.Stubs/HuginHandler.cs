@@ -1,6 +1,5 @@
 // Stands in for the maker's Hugin card-terminal handler (Manager.HuginHandlers): the terminal
-// connects and runs end of day; a payment is answered declined (billing: unpaid) unless a test
-// has called ApproveNextPayment.
+// connects and runs end of day; every payment is answered declined (billing: unpaid).
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,7 +32,6 @@ namespace Manager.HuginHandlers
     {
         private const string TerminalId = "HUGIN-STANDIN";
         private static int batchNo = 1, stanNo;
-        private static bool approveNext;
         private static CancellationTokenSource pending;
 
         public static event EventHandler Connected;
@@ -55,9 +53,6 @@ namespace Manager.HuginHandlers
             Connected?.Invoke(null, EventArgs.Empty);
         }
 
-        // For tests only (no program code calls it): the next payment is approved.
-        public static void ApproveNextPayment() => approveNext = true;
-
         public static void Payment(double amount)
         {
             var cts = pending = new CancellationTokenSource();
@@ -67,21 +62,19 @@ namespace Manager.HuginHandlers
                 {
                     if (!IsConnected) throw new InvalidOperationException("Terminal is not connected.");
                     await Task.Delay(500, cts.Token).ConfigureAwait(false);
-                    bool approved = approveNext;
-                    approveNext = false;
                     var now = DateTime.Now;
                     PaymentHandler?.Invoke(null, new HuginPaymentResult
                     {
-                        IsSuccess = approved,
-                        PayResult = approved ? "APPROVED" : "DECLINED",
-                        Card = approved ? "**** **** **** 0000" : "",
+                        IsSuccess = false,
+                        PayResult = "DECLINED",
+                        Card = "",
                         TerminalId = TerminalId,
                         BatchNo = batchNo.ToString(),
                         StanNo = Interlocked.Increment(ref stanNo).ToString(),
-                        AuthorizationCode = approved ? now.ToString("HHmmss") : "",
+                        AuthorizationCode = "",
                         Date = now.ToShortDateString(),
                         Time = now.ToString("HH:mm:ss"),
-                        ReferanceNo = approved ? now.ToString("yyMMddHHmmss") : "",
+                        ReferanceNo = "",
                         MerchantId = "",
                         AcquirerId = "",
                         PaymentType = "SALE",

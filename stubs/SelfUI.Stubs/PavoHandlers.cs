@@ -1,6 +1,6 @@
 // Stands in for the maker's Pavo card-terminal handler (Manager.PavoHandlers.PavoHandlers) and its
-// result types: device info with a serial number, pairing, end of day, and payments answered
-// declined (billing: unpaid) unless a test has called ApproveNextPayment.
+// result types: device info with a serial number, pairing, end of day, and every payment answered
+// declined (billing: unpaid).
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -51,7 +51,7 @@ namespace Manager.PavoHandlers
 
     public static class PavoHandlers
     {
-        private static bool paired, approveNext;
+        private static bool paired;
         private static int batchNo = 1;
         private static CancellationTokenSource pending;
 
@@ -75,34 +75,29 @@ namespace Manager.PavoHandlers
             return Task.FromResult(new EndOfDayResult { HasError = false });
         }
 
-        // For tests only (no program code calls it): the next payment is approved.
-        public static void ApproveNextPayment() => approveNext = true;
-
         public static async Task<PaymentResult> StartPaymentAsync(int amount, string productName, bool printSlip)
         {
             if (!paired) return new PaymentResult { TransactionHandle = new TransactionHandle { SerialNumber = DeviceSerialNumber } };
             var cts = pending = new CancellationTokenSource();
             try { await Task.Delay(500, cts.Token).ConfigureAwait(false); }
             catch (OperationCanceledException) { }
-            bool approved = approveNext && !cts.IsCancellationRequested;
-            approveNext = false;
             var now = DateTime.Now;
             return new PaymentResult
             {
                 TransactionHandle = new TransactionHandle { SerialNumber = DeviceSerialNumber },
                 Data = new PaymentData
                 {
-                    isSuccessful = approved,
+                    isSuccessful = false,
                     createDate = now.ToString(),
-                    cardNo = approved ? "**** **** **** 0000" : "",
+                    cardNo = "",
                     batchNo = batchNo.ToString(),
-                    authorizationCode = approved ? now.ToString("HHmmss") : "",
-                    retrievalReferenceNo = approved ? now.ToString("yyMMddHHmmss") : "",
+                    authorizationCode = "",
+                    retrievalReferenceNo = "",
                     merchant = "",
                     acquirerId = "",
                     cardReaderSlotText = "",
-                    cardType = approved ? 0 : -1,
-                    cardTypeText = approved ? "CARD" : "None",
+                    cardType = -1,
+                    cardTypeText = "None",
                 },
             };
         }
