@@ -17,7 +17,8 @@ namespace SelfUI.View
     public partial class PhoneUploadPopup : BasePopup
     {
         private DispatcherTimer Timer { get; set; }
-        private int _remainingSeconds = 120;
+        private const int CountdownSeconds = 120;
+        private int _remainingSeconds = CountdownSeconds;
         private bool _isChecking = false;
 
         public PhoneUploadPopup()
@@ -90,7 +91,7 @@ namespace SelfUI.View
                     Close();
                     return;
                 }
-                _remainingSeconds = 120;
+                _remainingSeconds = CountdownSeconds;
                 CountdownText.Text = _remainingSeconds.ToString();
                 Timer.Start();
             }
