@@ -2453,57 +2453,12 @@ PaymentType: {e.PaymentType}";
                     switch (vm.Device.Printer.Type)
                     {
                         case PRINTER_TYPES.DNP:
-                            Manager.DnpHandlers.DnpResult dnpCheck = Manager.DnpHandlers.DnpHandler.Check();
-                            if (dnpCheck.Success)
-                            {
-                                int count = dnpCheck.Count;
-                                int retry = 0;
-                                // A count of zero right after a successful check is queried up to
-                                // three more times; a failed recheck stops retrying. A final zero
-                                // leaves the stored paper count unchanged.
-                                while (count == 0 && retry < 3)
-                                {
-                                    retry++;
-                                    var check = Manager.DnpHandlers.DnpHandler.Check();
-                                    if (check.Success) count = check.Count; else break;
-                                }
-                                if (count > 0) vm.Device.RemainPaper = count;
-                                // The session is closed before printing, whatever the print
-                                // result.
-                                vm.CloseSession();
-                                var result = Manager.DnpHandlers.DnpHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false);
-                                if (result.Success) isQueued = true;
-                            }
-                            else
-                            {
-                                LogHandler.Log($"Dnp Printer Hata: {dnpCheck.Message}", true);
-                                NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, dnpCheck.Message, 60);
-                                popup.ShowDialog();
-                            }
+                            isQueued = PrintOn("Dnp", Manager.DnpHandlers.DnpHandler.Check, r => r.Count,
+                                () => Manager.DnpHandlers.DnpHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false));
                             break;
                         case PRINTER_TYPES.KODAK:
-                            Manager.KodakHandlers.KodakResult kodakCheck = Manager.KodakHandlers.KodakHandler.Check();
-                            if (kodakCheck.Success)
-                            {
-                                int count = kodakCheck.Count;
-                                int retry = 0;
-                                while (count == 0 && retry < 3)
-                                {
-                                    retry++;
-                                    var check = Manager.KodakHandlers.KodakHandler.Check();
-                                    if (check.Success) count = check.Count; else break;
-                                }
-                                if (count > 0) vm.Device.RemainPaper = count;
-                                vm.CloseSession();
-                                var result = Manager.KodakHandlers.KodakHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false);
-                                if (result.Success) isQueued = true;
-                            }
-                            else
-                            {
-                                LogHandler.Log($"Kodak Printer Hata: {kodakCheck.Message}", true);
-                                NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, kodakCheck.Message, 60);
-                                popup.ShowDialog();
-                            }
+                            isQueued = PrintOn("Kodak", Manager.KodakHandlers.KodakHandler.Check, r => r.Count,
+                                () => Manager.KodakHandlers.KodakHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false));
                             break;
                     }
 
@@ -2526,6 +2481,36 @@ PaymentType: {e.PaymentType}";
                 LogHandler.Log($"An error occurred during the print process: {ex.Message}", false);
             }
             return false;
+        }
+        /// <summary>
+        /// Checks the printer, stores its paper count, closes the session and prints; the DNP and
+        /// Kodak results differ only in type. A failed check is logged and shown, and nothing is
+        /// printed. Returns true when the print job was queued.
+        /// </summary>
+        private bool PrintOn<T>(string printerName, Func<T> check, Func<T, int> count, Func<T> print) where T : Manager.OperationResult
+        {
+            T firstCheck = check();
+            if (!firstCheck.Success)
+            {
+                LogHandler.Log($"{printerName} Printer Hata: {firstCheck.Message}", true);
+                NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, firstCheck.Message, 60);
+                popup.ShowDialog();
+                return false;
+            }
+            int paper = count(firstCheck);
+            int retry = 0;
+            // A count of zero right after a successful check is queried up to three more times; a
+            // failed recheck stops retrying. A final zero leaves the stored paper count unchanged.
+            while (paper == 0 && retry < 3)
+            {
+                retry++;
+                var recheck = check();
+                if (recheck.Success) paper = count(recheck); else break;
+            }
+            if (paper > 0) Device.RemainPaper = paper;
+            // The session is closed before printing, whatever the print result.
+            CloseSession();
+            return print().Success;
         }
         /// <summary>
         /// A photo sent from the phone goes through the same processing as a Logitech shot: saved
