@@ -125,6 +125,7 @@ namespace SelfUI
             catch (Exception ex)
             {
                 LogHandler.Log("An error occurred in OnStartup: " + ex.Message);
+                System.Windows.Application.Current.Shutdown();
             }
         }
 
@@ -296,6 +297,8 @@ namespace SelfUI
                     {
 
                         LogHandler.Log("Cihaz boşta, gün sonu başlatılıyor...");
+                        // The timer waits while the end of day runs, so no tick starts a second one.
+                        EndOfDayTimer.Stop();
                         try
                         {
                             if (MainViewModel.Instance.Device.PosType == POS_TYPES.PAVO)
@@ -314,6 +317,10 @@ namespace SelfUI
                         {
                             LogHandler.Log("Gün sonu sırasında hata: " + ex.Message);
                             return;
+                        }
+                        finally
+                        {
+                            EndOfDayTimer.Start();
                         }
 
                         if (shouldRun2145) EndOfDay2145Done = true;
@@ -537,8 +544,11 @@ namespace SelfUI
                         LogHandler.Log("Sunucudan EXE Restart emri alındı. Uygulama yeniden başlatılıyor...");
                         RemoteRestartTimer.Stop();
 
-                        // Sadece Kiosk yazılımını kapatıp açar
+                        // Sadece Kiosk yazılımını kapatıp açar; the new instance must find the
+                        // single-instance mutex free.
                         var exePath = Process.GetCurrentProcess().MainModule.FileName;
+                        _mutex.ReleaseMutex();
+                        _mutex.Dispose();
                         Process.Start(exePath);
                         System.Windows.Application.Current.Shutdown();
                     }

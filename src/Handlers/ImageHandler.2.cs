@@ -15,6 +15,7 @@ public static partial class ImageHandler
     [LogAspect]
     public static ImageProcessResponse SelfiLove(ImageProcessRequest request)
     {
+        Bitmap output = null;
         try
         {
             // The four cards below read captureds[0] to captureds[3], so this call must return at
@@ -22,11 +23,10 @@ public static partial class ImageHandler
             var captureds = BuildCapturedSlots(request.Captureds, 4);
             var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
             var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-            // The layer comes from the first theme that has one, whether or not that theme is
-            // selected.
-            var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer))?.Layer;
+            // The layer comes from the selected theme, when it has one.
+            var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected && !string.IsNullOrEmpty(f.Layer))?.Layer;
 
-            var output = new Bitmap(1200, 1800);
+            output = new Bitmap(1200, 1800);
             using var graphics = Graphics.FromImage(output);
             using var textBrush = GetBrush(selectedPallete?.Foreground);
             using var card1 = FilterImage(captureds[0].Path, request.FilterType);
@@ -110,6 +110,7 @@ public static partial class ImageHandler
         }
         catch (Exception ex)
         {
+            output?.Dispose();
             // Any exception while loading or drawing becomes a failed response carrying the
             // exception message instead of being thrown.
             return new ImageProcessResponse
@@ -130,13 +131,14 @@ public static partial class ImageHandler
     [LogAspect]
     public static ImageProcessResponse Filmark(ImageProcessRequest request)
     {
+        Bitmap output = null;
         try
         {
             // The cards read indices 0 to 2, so at least three slots are needed.
             var captureds = BuildCapturedSlots(request.Captureds, 3);
             var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
 
-            var output = new Bitmap(1200, 1800);
+            output = new Bitmap(1200, 1800);
             using var graphics = Graphics.FromImage(output);
             using var textBrush = new SolidBrush(Color.Black);
             using var card1 = FilterImage(captureds[0].Path, request.FilterType);
@@ -206,6 +208,7 @@ public static partial class ImageHandler
         }
         catch (Exception ex)
         {
+            output?.Dispose();
             return new ImageProcessResponse
             {
                 Success = false,
@@ -217,13 +220,14 @@ public static partial class ImageHandler
     [LogAspect]
     public static ImageProcessResponse CaribouStyle(ImageProcessRequest request)
     {
+        Bitmap output = null;
         try
         {
             // Two captures fill this layout; each one is drawn in both strips.
             var captureds = BuildCapturedSlots(request.Captureds, 2);
             var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
 
-            var output = new Bitmap(1200, 1800);
+            output = new Bitmap(1200, 1800);
             using var graphics = Graphics.FromImage(output);
             using var textBrush = new SolidBrush(Color.Black);
             using var card1 = FilterImage(captureds[0].Path, request.FilterType);
@@ -303,6 +307,7 @@ public static partial class ImageHandler
         }
         catch (Exception ex)
         {
+            output?.Dispose();
             return new ImageProcessResponse
             {
                 Success = false,
@@ -318,6 +323,7 @@ public static partial class ImageHandler
         // load.
         return await Task.Run(() =>
         {
+            Bitmap output = null;
             try
             {
                 // The slot count is never below 4, even when fewer captures exist, so indices 0 to
@@ -327,9 +333,9 @@ public static partial class ImageHandler
                 var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
 
-                var output = new Bitmap(1200, 1800);
+                output = new Bitmap(1200, 1800);
                 using var graphics = Graphics.FromImage(output);
-                var textBrush = GetBrush(selectedPallete?.Foreground);
+                using var textBrush = GetBrush(selectedPallete?.Foreground);
 
                 if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
                     graphics.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
@@ -390,6 +396,7 @@ public static partial class ImageHandler
             }
             catch (Exception ex)
             {
+                output?.Dispose();
                 return new ImageProcessResponse
                 {
                     Success = false,
@@ -408,9 +415,10 @@ public static partial class ImageHandler
     {
         return await Task.Run(() =>
         {
+            Bitmap workspace = null;
             try
             {
-                var workspace = new Bitmap(1200, 1800);
+                workspace = new Bitmap(1200, 1800);
                 using var graphics = Graphics.FromImage(workspace);
                 graphics.Clear(Color.Transparent);
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
@@ -448,6 +456,7 @@ public static partial class ImageHandler
             }
             catch (Exception ex)
             {
+                workspace?.Dispose();
                 return new ImageProcessResponse
                 {
                     Success = false,

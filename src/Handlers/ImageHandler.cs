@@ -16,6 +16,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse Selfi4Cut(ImageProcessRequest request)
         {
+            Bitmap result = null;
             try
             {
                 // Always asks for exactly four slots, because the layout below indexes
@@ -24,7 +25,7 @@ namespace SelfUI.Handlers
                 var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
 
-                var result = new Bitmap(1200, 1800);
+                result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
                 using (var darkGubrak = GetBrush(selectedPallete?.Foreground))
                 using (var photoStrip1 = FilterImage(capturedImages[0].Path, request.FilterType))
@@ -92,11 +93,11 @@ namespace SelfUI.Handlers
                         {
                             if (item.SlotIndex == 0) DrawOverlay(g, stickerImg, new Point(480, 720), new Size(150, 150), transparent: false);
                             if (item.SlotIndex == 1) DrawOverlay(g, stickerImg, new Point(480, 1570), new Size(150, 150), transparent: false);
-                            // The right-column stickers get the same +100 offset as the right
+                            // The right-column stickers get the same +95 offset as the right
                             // photos, so each sticker stays at the same relative place in its
                             // photo.
-                            if (item.SlotIndex == 2) DrawOverlay(g, stickerImg, new Point(1080, 720 + 100), new Size(150, 150), transparent: false);
-                            if (item.SlotIndex == 3) DrawOverlay(g, stickerImg, new Point(1080, 1570 + 100), new Size(150, 150), transparent: false);
+                            if (item.SlotIndex == 2) DrawOverlay(g, stickerImg, new Point(1080, 720 + 95), new Size(150, 150), transparent: false);
+                            if (item.SlotIndex == 3) DrawOverlay(g, stickerImg, new Point(1080, 1570 + 95), new Size(150, 150), transparent: false);
                         }
                     }
                 }
@@ -111,7 +112,8 @@ namespace SelfUI.Handlers
             {
                 // Any failure, such as a missing file, a bad colour string or too few captures,
                 // becomes Success = false with the exception text. No exception reaches the
-                // caller. The canvas created so far is not returned.
+                // caller. The canvas created so far is disposed, not returned.
+                result?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
             }
         }
@@ -120,6 +122,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiCard(ImageProcessRequest request)
         {
+            Bitmap result = null;
             try
             {
                 // Only two slots are needed here: one photo for the top half of the card and one
@@ -128,7 +131,7 @@ namespace SelfUI.Handlers
                 var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
 
-                var result = new Bitmap(1200, 1800);
+                result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
                 using (var black = GetBrush(selectedPallete?.Foreground))
                 using (var top = FilterImage(capturedImages[0].Path, request.FilterType))
@@ -199,6 +202,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                result?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
             }
         }
@@ -207,6 +211,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiRetro(ImageProcessRequest request)
         {
+            Bitmap result = null;
             try
             {
                 // Three captures fill both columns. Each photo is used twice so the sheet can be
@@ -214,12 +219,11 @@ namespace SelfUI.Handlers
                 var capturedImages = BuildCapturedSlots(request.Captureds, 3);
                 var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                // The overlay layer is taken from the first theme that has a Layer, whether or not
-                // that theme is selected. It is drawn after the photos, so it covers them, and
-                // before the logo, text and stickers, which stay on top of it.
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                // The overlay layer is the selected theme's Layer. It is drawn after the photos, so
+                // it covers them, and before the logo, text and stickers, which stay on top of it.
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected && !string.IsNullOrEmpty(f.Layer));
                 // Canvas 1200x1800 untuk 4R (2 kolom x 3 baris)
-                var result = new Bitmap(1200, 1800);
+                result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
                 using (var gubrak = GetBrush(selectedPallete?.Foreground))
                 using (var photoStrip1 = FilterImage(capturedImages[0].Path, request.FilterType))
@@ -316,6 +320,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                result?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
             }
         }
@@ -387,17 +392,18 @@ namespace SelfUI.Handlers
             Size stickerOffset, int stickerSize, Action<Graphics, Brush, string> footer, int copyOffset = 0)
         {
             var photos = new List<Bitmap>();
+            Bitmap result = null;
             try
             {
                 var capturedImages = BuildCapturedSlots(request.Captureds, positions.Length);
                 var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected && !string.IsNullOrEmpty(f.Layer));
                 var copies = copyOffset > 0 ? new[] { new Size(0, 0), new Size(copyOffset, 0) } : new[] { new Size(0, 0) };
                 foreach (var item in capturedImages)
                     photos.Add(FilterImage(item.Path, request.FilterType));
 
-                var result = new Bitmap(1200, 1800);
+                result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
                 using (var gubrak = GetBrush(selectedPallete?.Foreground))
                 {
@@ -431,6 +437,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                result?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = "Error: " + ex.Message };
             }
             finally

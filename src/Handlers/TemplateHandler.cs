@@ -514,7 +514,12 @@ namespace SelfUI.Handlers
                     await ftpStream.CopyToAsync(localStream).ConfigureAwait(false);
                 }
             }
-            catch (Exception ex) { LogHandler.Log($"DownloadFileAsync Failed for {ftpFilePath}. Error: {ex.Message}", false); }
+            catch (Exception ex)
+            {
+                LogHandler.Log($"DownloadFileAsync Failed for {ftpFilePath}. Error: {ex.Message}", false);
+                // A partly written file would pass for a downloaded one at the next sync.
+                File.Delete(localFilePath);
+            }
         }
 
         // Kilit (Semaphore): Aynı anda en fazla 4 klasör senkronizasyonu çalışır, gerisi sıraya alınır.

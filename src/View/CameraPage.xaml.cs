@@ -52,7 +52,7 @@ namespace SelfUI.View
         [LogAspect]
         private void Storyboard_Completed(object sender, EventArgs e)
         {
-            MainViewModel.Instance.PreviewAnimationVisibility = Visibility.Visible;
+            MainViewModel.Instance.PreviewAnimationVisibility = Visibility.Hidden;
         }
 
         protected override void OnManipulationBoundaryFeedback(System.Windows.Input.ManipulationBoundaryFeedbackEventArgs e)

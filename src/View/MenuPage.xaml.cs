@@ -252,7 +252,6 @@ namespace SelfUI.View
 
         private void SlideImage_Click(object sender, MouseButtonEventArgs e)
         {
-            Player.Play(SOUND_TYPES.CLICK);
             SelectMenu_Click(sender, null);
             // Marking the event handled keeps the click from bubbling further up the visual tree.
             e.Handled = true;

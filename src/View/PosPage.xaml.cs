@@ -63,11 +63,13 @@ namespace SelfUI.View
         [LogAspect]
         private async Task StartPosAsync()
         {
+            // Made before the wait, so a stop while this start still waits cancels this start.
+            _posCts = new CancellationTokenSource();
+            CancellationToken token = _posCts.Token;
             await PosLock.WaitAsync();
             try
             {
-                _posCts = new CancellationTokenSource();
-                CancellationToken token = _posCts.Token;
+                if (token.IsCancellationRequested) return;
 
                 Utilities.Player.Play(SOUND_TYPES.POS);
 

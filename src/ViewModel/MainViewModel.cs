@@ -1683,7 +1683,7 @@ PaymentType: {e.PaymentType}";
                     bool forcePortrait = false;
                     if(Menu != null)
                     {
-                        if ((Menu.Type != MENU_TYPES.SELFIDREAM || Menu.Type != MENU_TYPES.PASSPHOTO ||
+                        if ((Menu.Type != MENU_TYPES.SELFIDREAM && Menu.Type != MENU_TYPES.PASSPHOTO &&
                             Menu.Type != MENU_TYPES.SELFI4CUT) || Menu.Type == MENU_TYPES.SELFICUTE)
                             forcePortrait = true;
                     }
@@ -1774,7 +1774,9 @@ PaymentType: {e.PaymentType}";
                             {
                                 LogHandler.Log(result.Message ?? "", false);
                                 // A failed shot ends the whole run, and the remaining shots are
-                                // not taken.
+                                // not taken; the customer can start a new run.
+                                CaptureButtonEnable = true;
+                                CaptureTimeVisiable = Visibility.Hidden;
                                 return;
                             }
                             // Gives the camera time to deliver the download before the next
@@ -1833,6 +1835,8 @@ PaymentType: {e.PaymentType}";
                             if (!result.Success)
                             {
                                 LogHandler.Log(result.Message ?? "", false);
+                                CaptureButtonEnable = true;
+                                CaptureTimeVisiable = Visibility.Hidden;
                                 return;
                             }
 
@@ -2239,10 +2243,10 @@ PaymentType: {e.PaymentType}";
                         }
 
                         string cameraLastSavedFilePath = Path.Combine(imageDirectory, Device.DeviceName + ".jpg");
-                        // Unlike the Canon path, the device-named copy comes from the raw frame.
+                        // Unlike the Canon path, the device-named copy comes from the whole frame.
                         // It is full size, uncropped, and flipped twice back to the camera
                         // orientation.
-                        using (var rotated = new Bitmap(frame))
+                        using (var rotated = new Bitmap(img))
                         {
                             rotated.RotateFlip(RotateFlipType.RotateNoneFlipX);
                             rotated.Save(cameraLastSavedFilePath, ImageFormat.Jpeg);
@@ -3125,7 +3129,7 @@ PaymentType: {e.PaymentType}";
                 FilterVisiable = Visibility.Collapsed;
                 this.PosPaymentSuccess = false;
                 BioContinueVisiable = Visibility.Hidden;
-                BioMouseCursor1 = Visibility.Hidden;
+                BioMouseCursor1 = Visibility.Visible;
                 BioMouseCursor2 = Visibility.Hidden;
                 LiveView = null;
                 this.PrintVisiable = Visibility.Hidden;

@@ -103,5 +103,44 @@ namespace SelfUI.Tests
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void Layouts_DrawTheSelectedThemesLayer_NotAnEarlierThemes()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "ih-layer-" + Guid.NewGuid());
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string Save(string name, Color color)
+                {
+                    var path = Path.Combine(dir, name + ".png");
+                    using (var image = new Bitmap(60, 90))
+                    {
+                        using (var g = Graphics.FromImage(image))
+                            g.Clear(color);
+                        image.Save(path, ImageFormat.Png);
+                    }
+                    return path;
+                }
+                var photo = Save("photo", Color.Gray);
+                var menu = new MenuModel();
+                menu.Themes.Add(new ThemeModel { Layer = Save("other", Color.Red) });
+                menu.Themes.Add(new ThemeModel { Layer = Save("chosen", Color.Blue), IsSelected = true });
+                var request = new ImageProcessRequest { SelectedMenu = menu, IsPreview = true };
+                for (int i = 0; i < 4; i++)
+                    request.Captureds.Add(new CapturedModel { Path = photo, IsSelected = true, SlotIndex = i });
+
+                // SelfiRetro and SelfiLove pick the layer the same way but need MainViewModel,
+                // which Mono cannot load.
+                var response = ImageHandler.SelfiBoom(request);
+                Assert.True(response.Success, response.Message);
+                using (response.Image)
+                    Assert.Equal(Color.Blue.ToArgb(), response.Image.GetPixel(600, 900).ToArgb());
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
