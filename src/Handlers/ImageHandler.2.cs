@@ -24,7 +24,7 @@ public static partial class ImageHandler
             var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
             var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
             // The layer comes from the selected theme, when it has one.
-            var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected && !string.IsNullOrEmpty(f.Layer))?.Layer;
+            var selectedLayer = selectedTheme?.Layer;
 
             output = new Bitmap(1200, 1800);
             using var graphics = Graphics.FromImage(output);

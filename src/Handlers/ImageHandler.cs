@@ -221,7 +221,7 @@ namespace SelfUI.Handlers
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
                 // The overlay layer is the selected theme's Layer. It is drawn after the photos, so
                 // it covers them, and before the logo, text and stickers, which stay on top of it.
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected && !string.IsNullOrEmpty(f.Layer));
+                var selectedLayer = selectedTheme?.Layer;
                 // Canvas 1200x1800 untuk 4R (2 kolom x 3 baris)
                 result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
@@ -255,9 +255,9 @@ namespace SelfUI.Handlers
                     // centred on x=300 and x=900, the middles of the two 600 px halves.
                     foreach (var (photo, position) in photoSlots)
                         DrawCapturedImage(g, photo, position, new Size(530, 542), 0);
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    if (!string.IsNullOrEmpty(selectedLayer))
                     {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                        using (var layerImage = new Bitmap(selectedLayer))
                             g.DrawImage(layerImage, 0, 0, 1200, 1800);
                     }
                     if (!request.IsPreview)
@@ -398,7 +398,7 @@ namespace SelfUI.Handlers
                 var capturedImages = BuildCapturedSlots(request.Captureds, positions.Length);
                 var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-                var selectedLayer = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected && !string.IsNullOrEmpty(f.Layer));
+                var selectedLayer = selectedTheme?.Layer;
                 var copies = copyOffset > 0 ? new[] { new Size(0, 0), new Size(copyOffset, 0) } : new[] { new Size(0, 0) };
                 foreach (var item in capturedImages)
                     photos.Add(FilterImage(item.Path, request.FilterType));
@@ -419,9 +419,9 @@ namespace SelfUI.Handlers
                     for (int i = 0; i < positions.Length; i++)
                         foreach (var copy in copies)
                             DrawCapturedImage(g, photos[i], positions[i] + copy, box, radius);
-                    if (!string.IsNullOrEmpty(selectedLayer?.Layer))
+                    if (!string.IsNullOrEmpty(selectedLayer))
                     {
-                        using (var layerImage = new Bitmap(selectedLayer.Layer))
+                        using (var layerImage = new Bitmap(selectedLayer))
                             g.DrawImage(layerImage, 0, 0, 1200, 1800);
                     }
                     if (!request.IsPreview)
