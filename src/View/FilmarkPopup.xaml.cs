@@ -94,10 +94,10 @@ namespace SelfUI.View
                 var vm = MainViewModel.Instance;
                 vm.Menu = vm.Device.Menus.FirstOrDefault(f => f.Type == selectedMenu.Type);
 
-                var threasHolds = MainViewModel.Instance.GetThreasHolds();
+                var thresholds = MainViewModel.Instance.GetThresholds();
                 // A menu type missing from the threshold map falls back to 9 photos. For example,
                 // a type mapped to 4 needs 4, and an unmapped type needs 9.
-                MainViewModel.Instance.RequiredPhotoCount = threasHolds.TryGetValue(vm.Menu.Type, out var photoCount) ? photoCount : 9;
+                MainViewModel.Instance.RequiredPhotoCount = thresholds.TryGetValue(vm.Menu.Type, out var photoCount) ? photoCount : 9;
 
                 StopTimer();
                 DialogResult = true;

@@ -182,7 +182,7 @@ namespace SelfUI.View
                 {
                     vm.Menu = vm.Device.Menus.First();
 
-                    var thr = vm.GetThreasHolds();
+                    var thr = vm.GetThresholds();
                     // Menu types missing from the thresholds fall back to 9 required photos.
                     vm.RequiredPhotoCount = thr.TryGetValue(vm.Menu.Type, out int c) ? c : 9;
 

@@ -1004,8 +1004,7 @@ namespace SelfUI.ViewModel
             try
             {
                 Player.Play(SOUND_TYPES.CLICK);
-                var payment = PAYMENT_TYPES.CASH;
-                var popup = new CancelPaymentPopup(payment);
+                var popup = new CancelPaymentPopup(PAYMENT_TYPES.CASH);
                 // ShowDialog returns a nullable bool. The cast throws if it is null, and the catch
                 // below then logs it and the page stays as is.
                 if ((bool)popup.ShowDialog())
@@ -1026,8 +1025,7 @@ namespace SelfUI.ViewModel
                 if (this.Device.PosType == POS_TYPES.HUGIN)
                 {
                     Player.Play(SOUND_TYPES.CLICK);
-                    var payment = PAYMENT_TYPES.POS;
-                    var popup = new CancelPaymentPopup(payment);
+                    var popup = new CancelPaymentPopup(PAYMENT_TYPES.POS);
                     if ((bool)popup.ShowDialog())
                         this.CurrentPage = new MenuPage();
                 }
@@ -1165,7 +1163,7 @@ namespace SelfUI.ViewModel
                 var selected = Captureds.FirstOrDefault(f => f.Path == selectCaptured.Path);
                 if (selected != null)
                 {
-                    var thresholds = this.GetThreasHolds();
+                    var thresholds = this.GetThresholds();
                     // Menu types missing from the table fall back to a limit of 6 selections.
                     if (!thresholds.TryGetValue(Menu.Type, out var threshold))
                         threshold = 6;
@@ -1281,15 +1279,14 @@ namespace SelfUI.ViewModel
                     // the UI thread.
                     Application.Current.Dispatcher.Invoke(async () =>
                     {
-                        var remainPopup = new NotificationPopup(NOTIFICATION_TYPES.PaymentSuccess, "", 5);
-                        remainPopup.ShowDialog();
+                        var successPopup = new NotificationPopup(NOTIFICATION_TYPES.PaymentSuccess, "", 5);
+                        successPopup.ShowDialog();
                         // An active barcode is marked as used on the server first and then logged
                         // locally, both after the success popup closes.
                         if(Barcode != null && Barcode.IsActive == 1)
                         {
                             await ApiHandler.UseBarcodeAsync(Barcode.Id,Device.Id);
-                            Action a = () => LocalDBHandler.AddBarcode(Device.Id, Menu.Name, Barcode.Barcode, "JALRAFEN");
-                            await Task.Run(a);
+                            await Task.Run(() => LocalDBHandler.AddBarcode(Device.Id, Menu.Name, Barcode.Barcode, "JALRAFEN"));
                         }
                         // PASSPHOTO goes to the biometric camera. Other menus get an initial
                         // preview on the camera page.
@@ -1357,19 +1354,6 @@ namespace SelfUI.ViewModel
         {
             try
             {
-                var error = $@"PayResult: {e.PayResult}
-Card: {e.Card}
-TerminalId: {e.TerminalId}
-BatchNo: {e.BatchNo}
-StanNo: {e.StanNo}
-AuthorizationCode: {e.AuthorizationCode}
-Date: {e.Date}
-Time: {e.Time}
-ReferenceNo: {e.ReferanceNo}
-MerchantId: {e.MerchantId}
-AcquirerId: {e.AcquirerId}
-PaymentType: {e.PaymentType}";
-
                 // The card row stores the full menu price plus a discount flag, not the discounted
                 // amount.
                 if (e.IsSuccess)
@@ -1389,8 +1373,7 @@ PaymentType: {e.PaymentType}";
                         if (Barcode != null && Barcode.IsActive == 1)
                         {
                             await ApiHandler.UseBarcodeAsync(Barcode.Id, Device.Id);
-                            Action a = () => LocalDBHandler.AddBarcode(Device.Id, Menu.Name, Barcode.Barcode, "JALRAFEN");
-                            await Task.Run(a);
+                            await Task.Run(() => LocalDBHandler.AddBarcode(Device.Id, Menu.Name, Barcode.Barcode, "JALRAFEN"));
                         }
                         if (Menu.Type == MENU_TYPES.PASSPHOTO)
                             CurrentPage = new BiometricCameraPage();
@@ -1553,18 +1536,18 @@ PaymentType: {e.PaymentType}";
             {
                 Player.Play(SOUND_TYPES.CLICK);
 
-                var selectedStricker = Menu.Stickers.FirstOrDefault(f => f.Sticker == selectedSticker.Sticker);
-                if (selectedStricker == null) return;
+                var selected = Menu.Stickers.FirstOrDefault(f => f.Sticker == selectedSticker.Sticker);
+                if (selected == null) return;
 
                 // The sticker limit per menu type comes from GetStickerSlotCount and is
                 // independent of the photo threshold.
                 var slotCount = GetStickerSlotCount(Menu.Type);
                 var selectedCount = Menu.Stickers.Count(s => s.IsSelected);
 
-                if (selectedStricker.IsSelected)
+                if (selected.IsSelected)
                 {
-                    selectedStricker.SlotIndex = null;
-                    selectedStricker.IsSelected = false;
+                    selected.SlotIndex = null;
+                    selected.IsSelected = false;
                 }
                 else
                 {
@@ -1574,8 +1557,8 @@ PaymentType: {e.PaymentType}";
                     var slot = FindFirstEmptyStickerSlot(slotCount);
                     if (!slot.HasValue) return;
 
-                    selectedStricker.IsSelected = true;
-                    selectedStricker.SlotIndex = slot.Value;
+                    selected.IsSelected = true;
+                    selected.SlotIndex = slot.Value;
                 }
 
                 Task.Run(() => GeneratePreview(false));
@@ -1588,7 +1571,7 @@ PaymentType: {e.PaymentType}";
         [LogAspect]
         private int GetStickerSlotCount(MENU_TYPES type)
         {
-            // Sticker slots per layout. Most values match GetThreasHolds. SELFIDREAM gets 3 here
+            // Sticker slots per layout. Most values match GetThresholds. SELFIDREAM gets 3 here
             // against 1 photo there, and unlisted types, PASSPHOTO included, default to 3.
             return type switch
             {
@@ -2527,7 +2510,7 @@ PaymentType: {e.PaymentType}";
                 Instance_OnSnapshot(new Bitmap(memoryS));
         }
         [LogAspect]
-        public Dictionary<MENU_TYPES, int> GetThreasHolds()
+        public Dictionary<MENU_TYPES, int> GetThresholds()
         {
             // Required photo selections per layout. SelectCaptured uses this table, and missing
             // types fall back to 6.
