@@ -2069,13 +2069,13 @@ namespace SelfUI.ViewModel
                     {
                         this.FilterVisiable = Visibility.Visible;
                         this.FilterCaptureds.Clear();
-                        var filerTypes = new[]
+                        var filterTypes = new[]
                         {
                             FILTER_TYPES.NORMAL,
                             FILTER_TYPES.RETRO,
                             FILTER_TYPES.ROSE
                         };
-                        foreach (FILTER_TYPES type in filerTypes)
+                        foreach (FILTER_TYPES type in filterTypes)
                         {
                             using (Bitmap filtered = ImageHandler.FilterImage(fileName, type))
                             {
@@ -2262,13 +2262,13 @@ namespace SelfUI.ViewModel
                     {
                         FilterVisiable = Visibility.Visible;
                         FilterCaptureds.Clear();
-                        var filerTypes = new[]
+                        var filterTypes = new[]
                         {
                             FILTER_TYPES.NORMAL,
                             FILTER_TYPES.RETRO,
                             FILTER_TYPES.ROSE
                         };
-                        foreach (FILTER_TYPES type in filerTypes)
+                        foreach (FILTER_TYPES type in filterTypes)
                         {
                             using (Bitmap filtered = ImageHandler.FilterImage(fileName, type))
                             {
@@ -2384,15 +2384,13 @@ namespace SelfUI.ViewModel
         [LogAspect]
         public bool PrintImage()
         {
-            var vm = this;
-
             try
             {
                 Player.Play(SOUND_TYPES.PRINT);
 
                 // Nothing is saved, printed or uploaded when no image has been captured; the click
                 // just plays the sound.
-                if (vm.OrginalPrintImage != null)
+                if (this.OrginalPrintImage != null)
                 {
                     // GetImageDecoders returns codec info carrying the same format GUID and is
                     // used here as the JPEG encoder for all three saves, each at quality 100.
@@ -2400,52 +2398,52 @@ namespace SelfUI.ViewModel
                     var encoderParameters = new EncoderParameters(1);
                     encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)100);
                     
-                    vm.OrginalPrintImage.Save(vm.OrginalPrintImagePath, encoder, encoderParameters);
-                    vm.OrginalPrintBiometricQRImage?.Save(vm.OrginalPrintBiometricQRImagePath, encoder, encoderParameters);
+                    this.OrginalPrintImage.Save(this.OrginalPrintImagePath, encoder, encoderParameters);
+                    this.OrginalPrintBiometricQRImage?.Save(this.OrginalPrintBiometricQRImagePath, encoder, encoderParameters);
 
-                    int marginX = vm.Device.Printer.MarginX;
-                    int marginY = vm.Device.Printer.MarginY;
+                    int marginX = this.Device.Printer.MarginX;
+                    int marginY = this.Device.Printer.MarginY;
 
                     // The canvas is enlarged by the printer margins so the offset image is not
                     // clipped, e.g. a 600x800 image with margins 20 and 10 gives a 620x810 canvas.
-                    using (Bitmap bitmap = new Bitmap(vm.OrginalPrintImage.Width + marginX, vm.OrginalPrintImage.Height + marginY))
+                    using (Bitmap bitmap = new Bitmap(this.OrginalPrintImage.Width + marginX, this.OrginalPrintImage.Height + marginY))
                     {
                         // 300 dpi is set so the printed size follows from the pixel count.
                         bitmap.SetResolution(300f, 300f);
                         using (Graphics graphics = Graphics.FromImage(bitmap))
                         {
                             graphics.Clear(Color.White);
-                            switch (vm.Device.Printer.Type)
+                            switch (this.Device.Printer.Type)
                             {
                                 case PRINTER_TYPES.DNP:
                                     // DNP uses both margins; Kodak below uses only the horizontal
                                     // one and leaves the extra height as white space at the
                                     // bottom.
-                                    graphics.DrawImage(vm.OrginalPrintImage, new Rectangle(marginX, marginY, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                    graphics.DrawImage(this.OrginalPrintImage, new Rectangle(marginX, marginY, this.OrginalPrintImage.Width, this.OrginalPrintImage.Height));
                                     break;
                                 case PRINTER_TYPES.KODAK:
-                                    graphics.DrawImage(vm.OrginalPrintImage, new Rectangle(marginX, 0, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                    graphics.DrawImage(this.OrginalPrintImage, new Rectangle(marginX, 0, this.OrginalPrintImage.Width, this.OrginalPrintImage.Height));
                                     break;
                             }
                         }
                         // Kodak output is turned 90 degrees after drawing, so its margin ends up
                         // on a different edge of the paper.
-                        if (vm.Device.Printer.Type == PRINTER_TYPES.KODAK)
+                        if (this.Device.Printer.Type == PRINTER_TYPES.KODAK)
                             bitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
                         
-                        bitmap.Save(vm.ShiftedPrintImagePath, encoder, encoderParameters);
+                        bitmap.Save(this.ShiftedPrintImagePath, encoder, encoderParameters);
                     }
 
                     bool isQueued = false;
-                    switch (vm.Device.Printer.Type)
+                    switch (this.Device.Printer.Type)
                     {
                         case PRINTER_TYPES.DNP:
                             isQueued = PrintOn("Dnp", Manager.DnpHandlers.DnpHandler.Check, r => r.Count,
-                                () => Manager.DnpHandlers.DnpHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false));
+                                () => Manager.DnpHandlers.DnpHandler.Print(this.ShiftedPrintImagePath, this.Menu.Count, false));
                             break;
                         case PRINTER_TYPES.KODAK:
                             isQueued = PrintOn("Kodak", Manager.KodakHandlers.KodakHandler.Check, r => r.Count,
-                                () => Manager.KodakHandlers.KodakHandler.Print(vm.ShiftedPrintImagePath, vm.Menu.Count, false));
+                                () => Manager.KodakHandlers.KodakHandler.Print(this.ShiftedPrintImagePath, this.Menu.Count, false));
                             break;
                     }
 
@@ -2454,10 +2452,10 @@ namespace SelfUI.ViewModel
                     if (isQueued)
                     {
                         // Not awaited, so the upload runs while the printing popup is shown.
-                        vm.UploadImageAsync();
+                        this.UploadImageAsync();
                         PrinterPopup printerPopup = new PrinterPopup();
                         printerPopup.ShowDialog();
-                        vm.NextCameraPage();
+                        this.NextCameraPage();
                     }
                     return isQueued;
                 }
@@ -2712,9 +2710,7 @@ namespace SelfUI.ViewModel
                     case MENU_TYPES.SELFIDREAM:
                         // SelfiDream runs on the pool and is waited on synchronously, so this call
                         // blocks until it finishes.
-                        var task = Task.Run(() => ImageHandler.SelfiDream(request));
-                        var awaiter = task.GetAwaiter();
-                        result = awaiter.GetResult();
+                        result = Task.Run(() => ImageHandler.SelfiDream(request)).GetAwaiter().GetResult();
                         break;
                     case MENU_TYPES.PASSPHOTO:
                         {
@@ -2943,9 +2939,7 @@ namespace SelfUI.ViewModel
                         result = ImageHandler.Filmark(request);
                         break;
                     case MENU_TYPES.SELFIDREAM:
-                        var task = Task.Run(() => ImageHandler.SelfiDream(request));
-                        var awaiter = task.GetAwaiter();
-                        result = awaiter.GetResult();
+                        result = Task.Run(() => ImageHandler.SelfiDream(request)).GetAwaiter().GetResult();
                         break;
                 }
 
