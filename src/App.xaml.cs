@@ -103,9 +103,9 @@ namespace SelfUI
                 MainViewModel.Instance.Device.Version = HelperHandler.GetExecutingAssemblyVersion();
                 MainViewModel.Instance.CurrentPage = new MenuPage();
 
-                var accoMenu = MainViewModel.Instance.Device.Menus.FirstOrDefault(f => f.Type == MENU_TYPES.PASSPHOTO);
-                if (accoMenu != null)
-                    MainViewModel.Instance.Source = accoMenu.Countries.FirstOrDefault(f => f.CountryCode.ToLower() == MainViewModel.Instance.Device.Location.ToLower());
+                var passPhotoMenu = MainViewModel.Instance.Device.Menus.FirstOrDefault(f => f.Type == MENU_TYPES.PASSPHOTO);
+                if (passPhotoMenu != null)
+                    MainViewModel.Instance.Source = passPhotoMenu.Countries.FirstOrDefault(f => f.CountryCode.ToLower() == MainViewModel.Instance.Device.Location.ToLower());
 
                 LocalDBHandler.AddBoot(MainViewModel.Instance.Device.Id, "ON");
                 Player.SetVolume(MainViewModel.Instance.Device.Volume);
@@ -385,17 +385,17 @@ namespace SelfUI
                         }
                     }
 
-                    var nextJob = availableUpdates.FirstOrDefault();
+                    var nextUpdate = availableUpdates.FirstOrDefault();
 
-                    if (nextJob != null)
+                    if (nextUpdate != null)
                     {
                         args.UpdateInfo = new UpdateInfoEventArgs
                         {
-                            CurrentVersion = nextJob["version"].ToString(),
-                            DownloadURL = nextJob["url"].ToString(),
+                            CurrentVersion = nextUpdate["version"].ToString(),
+                            DownloadURL = nextUpdate["url"].ToString(),
                             Mandatory = new Mandatory
                             {
-                                Value = (nextJob["mandatory"] != null) ? (bool)nextJob["mandatory"] : true
+                                Value = (nextUpdate["mandatory"] != null) ? (bool)nextUpdate["mandatory"] : true
                             }
                         };
                     }

@@ -62,7 +62,6 @@ namespace SelfUI.View
             {
                 CameraSelectionPopup cameraPopup = new CameraSelectionPopup();
                 cameraPopup.ShowDialog();
-                cameraPopup = null;
             }
 
             // A session is opened only when some camera type is configured; CloseSession in

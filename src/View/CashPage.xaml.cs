@@ -40,13 +40,13 @@ namespace SelfUI.View
             {
                 Player.Play(SOUND_TYPES.CASH);
 
-                var machine = ValidatorHandler.Connect();
+                var connectResult = ValidatorHandler.Connect();
 
-                if (!machine.Success)
+                if (!connectResult.Success)
                 {
-                    LogHandler.Log("Para sayma cihazı hatası: " + machine.Message, true);
+                    LogHandler.Log("Para sayma cihazı hatası: " + connectResult.Message, true);
 
-                    var notification = new NotificationPopup(NOTIFICATION_TYPES.SystemError, machine.Message, 5);
+                    var notification = new NotificationPopup(NOTIFICATION_TYPES.SystemError, connectResult.Message, 5);
                     notification.ShowDialog();
 
                     // Navigating away unloads this page, which stops the timer and disconnects the

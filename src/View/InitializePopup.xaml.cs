@@ -60,7 +60,6 @@ namespace SelfUI.View
             // caller to observe them.
             try
             {
-                // 2. ADIM AĞ/API SENKRONİZASYONU
                 await Task.Run(async () =>
                 {
                     try
@@ -104,13 +103,12 @@ namespace SelfUI.View
                     Application.Current.Shutdown();
                     // Shutdown does not stop this method. Without the return, the hardware checks
                     // and the main screen would still run after the app was told to close.
-                    return; // Kesinlikle return kullanılmalı
+                    return;
                 }
 
                 LogHandler.Log("Paralel donanım testleri başlatılıyor...");
 
-                // 3. ADIM: Hardware (Donanım) Testlerini PARALEL hale getiriyoruz
-                var t1 = Task.Run(async () =>
+                var templateTask = Task.Run(async () =>
                 {
                     try
                     {
@@ -124,7 +122,7 @@ namespace SelfUI.View
                     }
                 });
 
-                var t2 = Task.Run(() =>
+                var validatorTask = Task.Run(() =>
                 {
                     try
                     {
@@ -159,7 +157,7 @@ namespace SelfUI.View
                     }
                 });
 
-                var t3 = Task.Run(async () =>
+                var posTask = Task.Run(async () =>
                 {
                     try
                     {
@@ -240,7 +238,7 @@ namespace SelfUI.View
                     }
                 });
 
-                var t4 = Task.Run(async () =>
+                var lightTask = Task.Run(async () =>
                 {
                     try
                     {
@@ -285,7 +283,7 @@ namespace SelfUI.View
                     }
                 });
 
-                var t5 = Task.Run(async () =>
+                var printerTask = Task.Run(async () =>
                 {
                     try
                     {
@@ -349,13 +347,13 @@ namespace SelfUI.View
                     }
                 });
 
-                var t6 = Task.Run(() =>
+                var cameraTask = Task.Run(() =>
                 {
                     try
                     {
                         LogHandler.Log("Camera session initialization started.");
-                        var cameraModel = ViewModel.MainViewModel.Instance.Device;
-                        if (cameraModel.Camera.Type == CAMERA_TYPES.LOGITECH)
+                        var device = ViewModel.MainViewModel.Instance.Device;
+                        if (device.Camera.Type == CAMERA_TYPES.LOGITECH)
                         {
                             // A successful connect leads to the settings being applied and the
                             // camera being disconnected again. This step only tests the camera and
@@ -364,17 +362,17 @@ namespace SelfUI.View
                             if (result.Success)
                             {
                                 Manager.CameraHandlers.LogitechCameraHandler.Instance.Settings(
-                                    cameraModel.Camera.LogitechAntiFlickerMode,
-                                    cameraModel.Camera.LogitechAutoFocus,
-                                    cameraModel.Camera.LogitechAutoExposure,
-                                    cameraModel.Camera.LogitechExposure,
-                                    cameraModel.Camera.LogitechGain,
-                                    cameraModel.Camera.LogitechAutoWhiteBalance,
-                                    cameraModel.Camera.LogitechWhiteBalanceTemperature,
-                                    cameraModel.Camera.LogitechBrightness,
-                                    cameraModel.Camera.LogitechContrast,
-                                    cameraModel.Camera.LogitechSaturation,
-                                    cameraModel.Camera.LogitechSharpness);
+                                    device.Camera.LogitechAntiFlickerMode,
+                                    device.Camera.LogitechAutoFocus,
+                                    device.Camera.LogitechAutoExposure,
+                                    device.Camera.LogitechExposure,
+                                    device.Camera.LogitechGain,
+                                    device.Camera.LogitechAutoWhiteBalance,
+                                    device.Camera.LogitechWhiteBalanceTemperature,
+                                    device.Camera.LogitechBrightness,
+                                    device.Camera.LogitechContrast,
+                                    device.Camera.LogitechSaturation,
+                                    device.Camera.LogitechSharpness);
 
                                 Manager.CameraHandlers.LogitechCameraHandler.Instance.Disconnect();
                                 LogHandler.Log("Camera tested and settings applied successfully.");
@@ -391,8 +389,7 @@ namespace SelfUI.View
                     }
                 });
 
-                // 5. ADIM: Beraber ve PROGRESS ile Kullanım
-                var allValidationTasks = Task.WhenAll(t1, t2, t3, t4, t5, t6);
+                var allValidationTasks = Task.WhenAll(templateTask, validatorTask, posTask, lightTask, printerTask, cameraTask);
                 // The timer starts after all six tasks have started, so the 30 seconds count from
                 // here and do not include the database sync.
                 var timeoutTask = Task.Delay(TimeSpan.FromSeconds(30)); // TÜM DONANIM TESTLERİ MAKSİMUM 30 SANİYEDİR!
@@ -408,12 +405,12 @@ namespace SelfUI.View
                 {
                     // Zaman aşımı oluşmuşsa hangi testin cevap vermediğini yakala
                     List<string> stuckTasks = new List<string>();
-                    if (!t1.IsCompleted) stuckTasks.Add("Arayüz Şablonları");
-                    if (!t2.IsCompleted) stuckTasks.Add("Para Okuyucu (Validator)");
-                    if (!t3.IsCompleted) stuckTasks.Add("POS Cihazı");
-                    if (!t4.IsCompleted) stuckTasks.Add("Aydınlatma (Light)");
-                    if (!t5.IsCompleted) stuckTasks.Add("Yazıcı");
-                    if (!t6.IsCompleted) stuckTasks.Add("Kamera");
+                    if (!templateTask.IsCompleted) stuckTasks.Add("Arayüz Şablonları");
+                    if (!validatorTask.IsCompleted) stuckTasks.Add("Para Okuyucu (Validator)");
+                    if (!posTask.IsCompleted) stuckTasks.Add("POS Cihazı");
+                    if (!lightTask.IsCompleted) stuckTasks.Add("Aydınlatma (Light)");
+                    if (!printerTask.IsCompleted) stuckTasks.Add("Yazıcı");
+                    if (!cameraTask.IsCompleted) stuckTasks.Add("Kamera");
 
                     string stuckTasksStr = string.Join(", ", stuckTasks);
                     LogHandler.Log($"{stuckTasksStr} 30 saniye içinde yanıt vermedi. Sistem kilitlenmesini önlemek için zorla başlatılıyor!", true);

@@ -20,7 +20,7 @@ namespace SelfUI.View
     {
         private DispatcherTimer Timer;
         private DispatcherTimer LanguageTimer;
-        private bool IsInitialized = false; // Reload kalkanı
+        private bool _isLoaded = false; // Reload kalkanı
 
         public MenuPage()
         {
@@ -33,8 +33,8 @@ namespace SelfUI.View
             try
             {
                 // Aynı sayfa tekrar açılırsa aşağı/yukarı inmeyi engelle
-                if (IsInitialized) return;
-                IsInitialized = true;
+                if (_isLoaded) return;
+                _isLoaded = true;
 
                 // Pick the first rotating menu only when none is selected, so a menu that is
                 // already set survives reloading.
@@ -73,7 +73,7 @@ namespace SelfUI.View
                     LanguageTimer = null;
                 }
 
-                IsInitialized = false;
+                _isLoaded = false;
             }
             catch (Exception ex)
             {
@@ -182,9 +182,9 @@ namespace SelfUI.View
                 {
                     vm.Menu = vm.Device.Menus.First();
 
-                    var thr = vm.GetThresholds();
+                    var thresholds = vm.GetThresholds();
                     // Menu types missing from the thresholds fall back to 9 required photos.
-                    vm.RequiredPhotoCount = thr.TryGetValue(vm.Menu.Type, out int c) ? c : 9;
+                    vm.RequiredPhotoCount = thresholds.TryGetValue(vm.Menu.Type, out int photoCount) ? photoCount : 9;
 
                     if (((vm.Device.Group == GROUP_TYPES.ADMIN && (vm.Device.DeviceName == "Dorrino - Fuar" || vm.Device.DeviceName == "Dalrotia - Fuar")) ||
      (vm.Device.Group == GROUP_TYPES.RALVEFEN && vm.Device.DeviceName == "Ralvefen"))

@@ -109,8 +109,8 @@ namespace SelfUI.View
                 // instance rather than the templated item.
                 vm.Menu = vm.Device.Menus.FirstOrDefault(f => f.Type == selectedMenu.Type);
 
-                var thr = MainViewModel.Instance.GetThresholds();
-                MainViewModel.Instance.RequiredPhotoCount = thr.TryGetValue(vm.Menu.Type, out int c) ? c : 9;
+                var thresholds = MainViewModel.Instance.GetThresholds();
+                MainViewModel.Instance.RequiredPhotoCount = thresholds.TryGetValue(vm.Menu.Type, out int photoCount) ? photoCount : 9;
                 // Stopping here keeps the countdown from closing this popup while the accept
                 // dialog below is open or while navigation is under way.
                 StopTimer();

@@ -151,11 +151,11 @@ namespace SelfUI.View
                     });
                     // ShowDialog blocks until the popup closes, so barcode use and navigation
                     // happen only after that.
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
-                        var PavoPaymentCompleted = new NotificationPopup(NOTIFICATION_TYPES.PaymentSuccess, "", 5);
-                        PavoPaymentCompleted.ShowDialog();
-                    }));
+                        var successPopup = new NotificationPopup(NOTIFICATION_TYPES.PaymentSuccess, "", 5);
+                        successPopup.ShowDialog();
+                    });
 
                     if (MainViewModel.Instance.Barcode != null && MainViewModel.Instance.Barcode.IsActive == 1)
                     {
@@ -174,7 +174,7 @@ namespace SelfUI.View
 
                     // IsFlowCompleted is set only after CurrentPage has been switched to the
                     // camera page.
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
                         if (MainViewModel.Instance.Menu.Type == MENU_TYPES.PASSPHOTO)
                             MainViewModel.Instance.CurrentPage = new BiometricCameraPage();
@@ -182,17 +182,17 @@ namespace SelfUI.View
                             MainViewModel.Instance.CurrentPage = new CameraPage();
 
                         MainViewModel.Instance.IsFlowCompleted = true;
-                    }));
+                    });
                 }
                 else
                 {
-                    Application.Current.Dispatcher.Invoke((Action)(() =>
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
                         var paymentError = new NotificationPopup(NOTIFICATION_TYPES.PaymentAbort, "", 5);
                         paymentError.ShowDialog();
                         MainViewModel.Instance.IsFlowCompleted = false;
                         MainViewModel.Instance.CurrentPage = new MenuPage();
-                    }));
+                    });
                 }
             }
             catch (Exception ex)
@@ -225,12 +225,12 @@ namespace SelfUI.View
         {
             // Invoked on the UI dispatcher because callers may be running on a background thread
             // after an await; it blocks until the popup is closed.
-            Application.Current.Dispatcher.Invoke((Action)(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 var posError = new NotificationPopup(NOTIFICATION_TYPES.SystemError, message, 5);
                 posError.ShowDialog();
                 MainViewModel.Instance.CurrentPage = new MenuPage();
-            }));
+            });
         }
     }
 }

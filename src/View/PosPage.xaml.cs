@@ -162,7 +162,7 @@ namespace SelfUI.View
             {
                 NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, "Pos cihazına bağlanılamadı.", 5);
                 popup.ShowDialog();
-                LogHandler.Log($"Pos cihazına bağlanılamadı.", true);
+                LogHandler.Log("Pos cihazına bağlanılamadı.", true);
                 MainViewModel.Instance.CurrentPage = new MenuPage();
             });
         }
