@@ -23,7 +23,6 @@ public static partial class ImageHandler
             var captureds = BuildCapturedSlots(request.Captureds, 4);
             var selectedPallete = request.SelectedMenu.Pallets.FirstOrDefault(f => f.IsSelected);
             var selectedTheme = request.SelectedMenu.Themes.FirstOrDefault(f => f.IsSelected);
-            // The layer comes from the selected theme, when it has one.
             var selectedLayer = selectedTheme?.Layer;
 
             output = new Bitmap(1200, 1800);
@@ -50,7 +49,7 @@ public static partial class ImageHandler
             // overlays and text but not the background.
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-            (Bitmap Image, Point Position)[] previewPrintPositions =
+            (Bitmap Image, Point Position)[] photoSlots =
             [
                 (card1, new Point(300, 229)),
                 (card2, new Point(300, 662)),
@@ -66,15 +65,15 @@ public static partial class ImageHandler
             // Each card is drawn twice, once in the left column and once in the right, so the
             // sheet holds two identical strips. Rows are 433 px apart (229, 662, 1095, 1528), and
             // the columns are 600 px apart (300, 900).
-            foreach (var item in previewPrintPositions)
+            foreach (var item in photoSlots)
                 DrawCapturedImage(graphics, item.Image, item.Position, new Size(550, 408));
 
             // The layer is drawn after the cards so it frames them rather than being hidden under
             // them.
             if (!string.IsNullOrEmpty(selectedLayer))
             {
-                using var logoBitmap = new Bitmap(selectedLayer);
-                graphics.DrawImage(logoBitmap, 0, 0, 1200, 1800);
+                using var layerBitmap = new Bitmap(selectedLayer);
+                graphics.DrawImage(layerBitmap, 0, 0, 1200, 1800);
             }
 
             // Logos and captions appear only on the final print; a preview shows just the
@@ -88,23 +87,23 @@ public static partial class ImageHandler
 
                 // Each caption is drawn rotated 270° at matching spots in both strips. The right
                 // copy sits 600 px further along x (588 and 1188) so the two strips line up.
-                DrawTextCentered(graphics, request.Text, _font14, textBrush, new PointF(588, 1460), 270);
-                DrawTextCentered(graphics, request.Text, _font14, textBrush, new PointF(1188, 1460), 270);
+                DrawTextCentered(graphics, request.Text, Font14, textBrush, new PointF(588, 1460), 270);
+                DrawTextCentered(graphics, request.Text, Font14, textBrush, new PointF(1188, 1460), 270);
 
-                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, _font14, textBrush, new PointF(588, 883), 270);
-                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, _font14, textBrush, new PointF(1188, 883), 270);
+                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, Font14, textBrush, new PointF(588, 883), 270);
+                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, Font14, textBrush, new PointF(1188, 883), 270);
 
-                DrawTextCentered(graphics, ApiHandler.DomainName, _font14, textBrush, new PointF(588, 306), 270);
-                DrawTextCentered(graphics, ApiHandler.DomainName, _font14, textBrush, new PointF(1188, 306), 270);
+                DrawTextCentered(graphics, ApiHandler.DomainName, Font14, textBrush, new PointF(588, 306), 270);
+                DrawTextCentered(graphics, ApiHandler.DomainName, Font14, textBrush, new PointF(1188, 306), 270);
             }
 
             // Only the final print gets a QR code; a preview response carries a null QR.
-            var result = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+            var qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
             return new ImageProcessResponse
             {
                 Success = true,
                 Image = output,
-                QR = result,
+                QR = qrCode,
                 Message = "Success",
             };
         }
@@ -153,7 +152,7 @@ public static partial class ImageHandler
 
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-            (Bitmap Image, Point Position)[] previewPrintPositions =
+            (Bitmap Image, Point Position)[] photoSlots =
             [
                 (card1, new Point(300, 300)),
                 (card2, new Point(300, 860)),
@@ -161,7 +160,7 @@ public static partial class ImageHandler
             ];
 
             // The three cards form a single column with rows 560 px apart (300, 860, 1420).
-            foreach (var item in previewPrintPositions)
+            foreach (var item in photoSlots)
                 DrawCapturedImage(graphics, item.Image, item.Position, new Size(520, 520));
 
             if (!request.IsPreview)
@@ -174,21 +173,21 @@ public static partial class ImageHandler
 
                 // The captions run rotated along the left edge at x = 24, one beside each card
                 // row.
-                DrawTextCentered(graphics, request.Text, _font16, textBrush, new PointF(24, 1600), 270);
-                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, _font16, textBrush, new PointF(24, 1035), 270);
-                DrawTextCentered(graphics, ApiHandler.DomainName, _font16, textBrush, new PointF(24, 470), 270);
+                DrawTextCentered(graphics, request.Text, Font16, textBrush, new PointF(24, 1600), 270);
+                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, Font16, textBrush, new PointF(24, 1035), 270);
+                DrawTextCentered(graphics, ApiHandler.DomainName, Font16, textBrush, new PointF(24, 470), 270);
             }
 
             // Stickers without a slot are skipped, and sorting by slot means a later slot paints
             // over an earlier one where they overlap. Only slots 0, 1 and 2 are drawn; any other
             // index is ignored.
-            var sticker = request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex != null)
-                                                       .OrderBy(f => f.SlotIndex!.Value).ToList();
-            foreach (var item in sticker)
+            var stickers = request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex != null)
+                                                       .OrderBy(f => f.SlotIndex.Value).ToList();
+            foreach (var item in stickers)
             {
                 // A selected sticker with a null path makes this throw, and the catch block then
                 // turns it into a failed result.
-                using var stickerBitmap = new Bitmap(item.Sticker!);
+                using var stickerBitmap = new Bitmap(item.Sticker);
 
                 if (item.SlotIndex == 0) DrawOverlay(graphics, stickerBitmap, new Point(110, 450), new Size(190, 190));
 
@@ -197,12 +196,12 @@ public static partial class ImageHandler
                 if (item.SlotIndex == 2) DrawOverlay(graphics, stickerBitmap, new Point(110, 1560), new Size(190, 190));
             }
 
-            var result = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+            var qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
             return new ImageProcessResponse
             {
                 Success = true,
                 Image = output,
-                QR = result,
+                QR = qrCode,
                 Message = "Success"
             };
         }
@@ -241,7 +240,7 @@ public static partial class ImageHandler
 
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-            (Bitmap Image, Point Position)[] previewPrintPositions =
+            (Bitmap Image, Point Position)[] photoSlots =
             [
                 (card1, new Point(300, 300)),
                 (card2, new Point(300, 1420)),
@@ -250,7 +249,7 @@ public static partial class ImageHandler
             ];
 
             // Cards sit at rows 300 and 1420, repeated at x = 300 and x = 900 for the two strips.
-            foreach (var item in previewPrintPositions)
+            foreach (var item in photoSlots)
                 DrawCapturedImage(graphics, item.Image, item.Position, new Size(520, 520));
 
             if (!request.IsPreview)
@@ -265,21 +264,21 @@ public static partial class ImageHandler
                 DrawOverlay(graphics, mibebexLogo, new Point(722, 1735));
                 DrawOverlay(graphics, filmarkLogo, new Point(1077, 1735));
 
-                DrawTextCentered(graphics, request.Text, _font16, textBrush, new PointF(578, 1569), 0);
-                DrawTextCentered(graphics, request.Text, _font16, textBrush, new PointF(1178, 1569), 0);
+                DrawTextCentered(graphics, request.Text, Font16, textBrush, new PointF(578, 1569), 0);
+                DrawTextCentered(graphics, request.Text, Font16, textBrush, new PointF(1178, 1569), 0);
 
-                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, _font16, textBrush, new PointF(578, 1000), 0);
-                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, _font16, textBrush, new PointF(1178, 1000), 0);
+                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, Font16, textBrush, new PointF(578, 1000), 0);
+                DrawTextCentered(graphics, MainViewModel.Instance.Device.DeviceName, Font16, textBrush, new PointF(1178, 1000), 0);
 
-                DrawTextCentered(graphics, ApiHandler.DomainName, _font16, textBrush, new PointF(578, 431), 0);
-                DrawTextCentered(graphics, ApiHandler.DomainName, _font16, textBrush, new PointF(1178, 431), 0);
+                DrawTextCentered(graphics, ApiHandler.DomainName, Font16, textBrush, new PointF(578, 431), 0);
+                DrawTextCentered(graphics, ApiHandler.DomainName, Font16, textBrush, new PointF(1178, 431), 0);
             }
 
-            var sticker = request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex != null)
-                                                       .OrderBy(f => f.SlotIndex!.Value).ToList();
-            foreach (var item in sticker)
+            var stickers = request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex != null)
+                                                       .OrderBy(f => f.SlotIndex.Value).ToList();
+            foreach (var item in stickers)
             {
-                using var stickerBitmap = new Bitmap(item.Sticker!);
+                using var stickerBitmap = new Bitmap(item.Sticker);
 
                 // Every sticker is drawn in both strips, with the right copy 600 px to the right
                 // of the left one. Slot indexes other than 0 and 1 are ignored.
@@ -296,12 +295,12 @@ public static partial class ImageHandler
                 }
             }
 
-            var result = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+            var qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
             return new ImageProcessResponse
             {
                 Success = true,
                 Image = output,
-                QR = result,
+                QR = qrCode,
                 Message = "Success"
             };
         }
@@ -376,7 +375,7 @@ public static partial class ImageHandler
                     // ignored.
                     for (var index = 0; index < Math.Min(stickers.Count, slotPositions.Length); index++)
                     {
-                        using var stickerBitmap = new Bitmap(stickers[index].Sticker!);
+                        using var stickerBitmap = new Bitmap(stickers[index].Sticker);
                         // Each sticker starts 30 px left and 25 px above its slot and is 320 px
                         // wide against a 280 px slot, so it overhangs the photo's corner. DrawOverlay
                         // takes the centre, hence the + 160.
@@ -385,12 +384,12 @@ public static partial class ImageHandler
                     }
                 }
 
-                var result = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
+                var qrCode = request.IsPreview ? null : GenerateQRCode(request.ImageId, 130, 130);
                 return new ImageProcessResponse
                 {
                     Success = true,
                     Image = output,
-                    QR = result,
+                    QR = qrCode,
                     Message = "Success",
                 };
             }
@@ -436,21 +435,21 @@ public static partial class ImageHandler
                 using var brush = new SolidBrush(Color.Black);
                 // The four text lines are stacked at y = 1210, 1270, 1330 and 1385, each 35 px
                 // high, between the photo and the logo strip at y = 1520.
-                DrawCenteredText(graphics, request.Text, _font14, brush, 1200, 1210, 35);
-                DrawCenteredText(graphics, decupeCode, _font14, brush, 1200, 1270, 35);
-                DrawCenteredText(graphics, countryCode, _font14, brush, 1200, 1330, 35);
-                DrawCenteredText(graphics, deviceName, _font14, brush, 1200, 1385, 35);
+                DrawCenteredText(graphics, request.Text, Font14, brush, 1200, 1210, 35);
+                DrawCenteredText(graphics, decupeCode, Font14, brush, 1200, 1270, 35);
+                DrawCenteredText(graphics, countryCode, Font14, brush, 1200, 1330, 35);
+                DrawCenteredText(graphics, deviceName, Font14, brush, 1200, 1385, 35);
 
                 graphics.TranslateTransform(150, 1630);
                 graphics.RotateTransform(-20.9f);
 
                 // The passport QR is larger than the strip layouts' 130 px, at 300×300.
-                var result = GenerateQRCode(request.ImageId, 300, 300);
+                var qrCode = GenerateQRCode(request.ImageId, 300, 300);
                 return new ImageProcessResponse
                 {
                     Success = true,
                     Image = workspace,
-                    QR = result,
+                    QR = qrCode,
                     Message = "Success",
                 };
             }

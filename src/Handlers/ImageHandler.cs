@@ -27,7 +27,7 @@ namespace SelfUI.Handlers
 
                 result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
-                using (var darkGubrak = GetBrush(selectedPallete?.Foreground))
+                using (var textBrush = GetBrush(selectedPallete?.Foreground))
                 using (var photoStrip1 = FilterImage(capturedImages[0].Path, request.FilterType))
                 using (var photoStrip2 = FilterImage(capturedImages[1].Path, request.FilterType))
                 using (var photoStrip3 = FilterImage(capturedImages[2].Path, request.FilterType))
@@ -72,9 +72,9 @@ namespace SelfUI.Handlers
                         // The text is rotated 270 degrees and anchored 15 px from the right edge
                         // (600 + 585 = 1185, the same as 1200 - 15). The three lines at y=1460,
                         // 883 and 306 run along that edge without overlapping.
-                        DrawTextCentered(g, request.Text, _font14, darkGubrak, new PointF(600 + 585, 1460), 270);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, darkGubrak, new PointF(1200 - 15, 883), 270);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, darkGubrak, new PointF(1200 - 15, 306), 270);
+                        DrawTextCentered(g, request.Text, Font14, textBrush, new PointF(600 + 585, 1460), 270);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, Font14, textBrush, new PointF(1200 - 15, 883), 270);
+                        DrawTextCentered(g, ApiHandler.DomainName, Font14, textBrush, new PointF(1200 - 15, 306), 270);
                     }
 
                     // Stickers
@@ -133,7 +133,7 @@ namespace SelfUI.Handlers
 
                 result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
-                using (var black = GetBrush(selectedPallete?.Foreground))
+                using (var textBrush = GetBrush(selectedPallete?.Foreground))
                 using (var top = FilterImage(capturedImages[0].Path, request.FilterType))
                 using (var bottom = FilterImage(capturedImages[1].Path, request.FilterType))
                 {
@@ -167,16 +167,16 @@ namespace SelfUI.Handlers
                         // Each text is drawn twice, at y=875 and y=1776, just above the bottom of
                         // each half. This puts the same footer on both cards. The x values 205,
                         // 625 and 1045 spread the three texts across the width.
-                        DrawTextCentered(g, request.Text, _font14, black, new PointF(580 - 375, 875), 0);
-                        DrawTextCentered(g, request.Text, _font14, black, new PointF(580 - 375, 1776), 0);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, black, new PointF(1200 - 575, 875), 0);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, black, new PointF(1200 - 575, 1776), 0);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, black, new PointF(1200 - 155, 875), 0);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, black, new PointF(1200 - 155, 1776), 0);
+                        DrawTextCentered(g, request.Text, Font14, textBrush, new PointF(580 - 375, 875), 0);
+                        DrawTextCentered(g, request.Text, Font14, textBrush, new PointF(580 - 375, 1776), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, Font14, textBrush, new PointF(1200 - 575, 875), 0);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, Font14, textBrush, new PointF(1200 - 575, 1776), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, Font14, textBrush, new PointF(1200 - 155, 875), 0);
+                        DrawTextCentered(g, ApiHandler.DomainName, Font14, textBrush, new PointF(1200 - 155, 1776), 0);
                     }
 
                     // Garis putus tengah
-                    using (var pen = new Pen(Color.Black, 3f) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
+                    using (var pen = new Pen(Color.Black, 3f) { DashStyle = DashStyle.Dash })
                         g.DrawLine(pen, 0, 900, 1200, 900);
 
                     // Stickers
@@ -225,7 +225,7 @@ namespace SelfUI.Handlers
                 // Canvas 1200x1800 untuk 4R (2 kolom x 3 baris)
                 result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                using (var textBrush = GetBrush(selectedPallete?.Foreground))
                 using (var photoStrip1 = FilterImage(capturedImages[0].Path, request.FilterType))
                 using (var photoStrip2 = FilterImage(capturedImages[1].Path, request.FilterType))
                 using (var photoStrip3 = FilterImage(capturedImages[2].Path, request.FilterType))
@@ -272,14 +272,14 @@ namespace SelfUI.Handlers
                         // The text is placed 15 px inside the right edge of each strip (585 and
                         // 1185) and rotated 270 degrees. The row heights 1460, 883 and 306 match
                         // the photo rows.
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(600 - 15, 1460), 270);
-                        DrawTextCentered(g, request.Text, _font14, gubrak, new PointF(1200 - 15, 1460), 270);
+                        DrawTextCentered(g, request.Text, Font14, textBrush, new PointF(600 - 15, 1460), 270);
+                        DrawTextCentered(g, request.Text, Font14, textBrush, new PointF(1200 - 15, 1460), 270);
 
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(600 - 15, 883), 270);
-                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, gubrak, new PointF(1200 - 15, 883), 270);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, Font14, textBrush, new PointF(600 - 15, 883), 270);
+                        DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, Font14, textBrush, new PointF(1200 - 15, 883), 270);
 
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(600 - 15, 306), 270);
-                        DrawTextCentered(g, ApiHandler.DomainName, _font14, gubrak, new PointF(1200 - 15, 306), 270);
+                        DrawTextCentered(g, ApiHandler.DomainName, Font14, textBrush, new PointF(600 - 15, 306), 270);
+                        DrawTextCentered(g, ApiHandler.DomainName, Font14, textBrush, new PointF(1200 - 15, 306), 270);
                     }
                     // Stickers
                     var stickers = request.SelectedMenu.Stickers
@@ -405,7 +405,7 @@ namespace SelfUI.Handlers
 
                 result = new Bitmap(1200, 1800);
                 using (Graphics g = Graphics.FromImage(result))
-                using (var gubrak = GetBrush(selectedPallete?.Foreground))
+                using (var textBrush = GetBrush(selectedPallete?.Foreground))
                 {
                     if (selectedPallete != null && !string.IsNullOrEmpty(selectedPallete.Background))
                         g.Clear(ColorTranslator.FromHtml(selectedPallete.Background));
@@ -425,7 +425,7 @@ namespace SelfUI.Handlers
                             g.DrawImage(layerImage, 0, 0, 1200, 1800);
                     }
                     if (!request.IsPreview)
-                        footer(g, gubrak, request.Text);
+                        footer(g, textBrush, request.Text);
                     foreach (var item in request.SelectedMenu.Stickers.Where(f => f.IsSelected && f.SlotIndex < positions.Length).OrderBy(f => f.SlotIndex.Value))
                         using (var stickerImg = new Bitmap(item.Sticker))
                             foreach (var copy in copies)
@@ -463,9 +463,9 @@ namespace SelfUI.Handlers
         // The date line, the device name and the web address, centred at the three points.
         private static void DrawTexts(Graphics g, string text, Brush brush, int angle, PointF textAt, PointF deviceAt, PointF domainAt)
         {
-            DrawTextCentered(g, text, _font14, brush, textAt, angle);
-            DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, _font14, brush, deviceAt, angle);
-            DrawTextCentered(g, ApiHandler.DomainName, _font14, brush, domainAt, angle);
+            DrawTextCentered(g, text, Font14, brush, textAt, angle);
+            DrawTextCentered(g, MainViewModel.Instance.Device.DeviceName, Font14, brush, deviceAt, angle);
+            DrawTextCentered(g, ApiHandler.DomainName, Font14, brush, domainAt, angle);
         }
         #endregion
     }

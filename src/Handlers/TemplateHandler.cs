@@ -26,7 +26,7 @@ namespace SelfUI.Handlers
         // FTP Credentials
         private const string FtpUsername = "FTP_USERNAME";
         private const string FtpPassword = "FTP_PASSWORD";
-        private static readonly string FtpBaseIp = System.Configuration.ConfigurationManager.AppSettings["FtpBaseAddress"];
+        private static readonly string FtpBaseAddress = System.Configuration.ConfigurationManager.AppSettings["FtpBaseAddress"];
         #endregion
 
         #region Initialize Device Templates Method(s)
@@ -228,7 +228,7 @@ namespace SelfUI.Handlers
         private static async Task InitializePalletsAsync(DeviceModel deviceModel)
         {
             string groupName = GetGroupName(deviceModel);
-            string ftpUrl = $"{FtpBaseIp}{groupName}/colors.txt";
+            string ftpUrl = $"{FtpBaseAddress}{groupName}/colors.txt";
             string localFilePath = Path.Combine(LocalAppPath, "Resources", "colors.txt");
 
             try
@@ -307,7 +307,7 @@ namespace SelfUI.Handlers
             if (!hasInternet) return;
 
             string groupName = GetGroupName(deviceModel);
-            string globalFtpUrl = $"{FtpBaseIp}{groupName}/";
+            string globalFtpUrl = $"{FtpBaseAddress}{groupName}/";
             string globalLocalBase = Path.Combine(LocalAppPath, "Resources", "Images", groupName);
 
             var syncTasks = new List<Task>();
@@ -324,12 +324,12 @@ namespace SelfUI.Handlers
                     // These two menu types use their own server and local folders instead of the
                     // group folder; the same mapping is repeated in the loading loop below and
                     // both places must change together.
-                    menuFtpBase = $"{FtpBaseIp}Filmark/";
+                    menuFtpBase = $"{FtpBaseAddress}Filmark/";
                     menuLocalBase = Path.Combine(LocalAppPath, "Resources", "Images", "Filmark");
                 }
                 else if (menu.Type == MENU_TYPES.SELFILOVE)
                 {
-                    menuFtpBase = $"{FtpBaseIp}Selfilove/";
+                    menuFtpBase = $"{FtpBaseAddress}Selfilove/";
                     menuLocalBase = Path.Combine(LocalAppPath, "Resources", "Images", "Selfilove");
                 }
 

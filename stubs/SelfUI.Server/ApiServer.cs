@@ -78,9 +78,9 @@ namespace SelfUI.Server
             try
             {
                 string path = request.Url.AbsolutePath.Substring(_prefixPath.Length).Trim('/');
-                string[] s = path.Split('/');
-                string route = request.HttpMethod + " " + string.Join("/", s.Select(x => int.TryParse(x, out _) ? "{id}" : x));
-                int id = s.Length > 1 && int.TryParse(s[1], out int n) ? n : 0;
+                string[] segments = path.Split('/');
+                string route = request.HttpMethod + " " + string.Join("/", segments.Select(x => int.TryParse(x, out _) ? "{id}" : x));
+                int id = segments.Length > 1 && int.TryParse(segments[1], out int n) ? n : 0;
 
                 switch (route)
                 {
