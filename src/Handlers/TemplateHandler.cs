@@ -40,7 +40,6 @@ namespace SelfUI.Handlers
             string localResourcesPath = Path.Combine(LocalAppPath, "Resources");
             if (!Directory.Exists(localResourcesPath)) Directory.CreateDirectory(localResourcesPath);
 
-            // --- 1. ADIM: LOKAL/PASİF VERİLERİ HIZLICA YÜKLE ---
             InitializeLogoTemplates(deviceModel);
             InitializeMenuTemplates(deviceModel);
             InitializePoses(deviceModel);
@@ -60,7 +59,6 @@ namespace SelfUI.Handlers
 
             InitializeLanguageTemplates(deviceModel.Languages);
 
-            // ---- 2. ADIM: GERÇEK ZAMANLI FTP SENKRONİZASYONLARINI PARALEL OLARAK BAŞLAT ---
             var profileMediaTasks = new List<Task>
             {
                 InitializePalletsAsync(deviceModel),
@@ -313,7 +311,6 @@ namespace SelfUI.Handlers
             var syncTasks = new List<Task>();
             var processedPaths = new HashSet<string>();
 
-            // ADIM 1: TÜM KLASÖRLERİN SENKRONİZASYONUNU BAŞLAT
             foreach (var menu in deviceModel.Menus)
             {
                 string menuFtpBase = globalFtpUrl;
@@ -349,7 +346,6 @@ namespace SelfUI.Handlers
             // TÜM DOWNLOADLARIN BİTMESİNİ BEKLE
             await Task.WhenAll(syncTasks).ConfigureAwait(false);
 
-            // ADIM 2: DURUM ARAÇLARI HAZIRLANDIKTAN SONRA BELLEĞE (MEMORY) YÜKLEME İŞLEMİ
             foreach (var menu in deviceModel.Menus)
             {
                 string menuLocalBase = globalLocalBase;

@@ -524,8 +524,8 @@ namespace SelfUI.ViewModel
         {
             get
             {
-                int c = Captureds?.Count ?? 0;
-                return c <= 1 ? 1 : (c <= 3 ? c : (c <= 4 ? 2 : 3));
+                int count = Captureds?.Count ?? 0;
+                return count <= 1 ? 1 : (count <= 3 ? count : (count <= 4 ? 2 : 3));
             }
         }
         /// <summary>
