@@ -2504,8 +2504,9 @@ namespace SelfUI.ViewModel
         [LogAspect]
         public void AddUploadedPhoto(byte[] photo)
         {
-            using (var memoryS = new MemoryStream(photo))
-                Instance_OnSnapshot(new Bitmap(memoryS));
+            using (var stream = new MemoryStream(photo))
+            using (var bitmap = new Bitmap(stream))
+                Instance_OnSnapshot(bitmap);
         }
         [LogAspect]
         public Dictionary<MENU_TYPES, int> GetThresholds()
